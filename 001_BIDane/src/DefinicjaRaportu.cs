@@ -24,10 +24,10 @@ public class KolumnaRejestru
     public bool Grupowalna { get; set; }
 
     public KolumnaRejestru(string id, string nazwa, string? sql, EFormat format,
-        ESumowanie sumowanie = ESumowanie.Brak, bool grupowalna = false)
+        ESumowanie sumowanie = ESumowanie.Brak, bool Wymiar = false)
     {
         Id = id; Nazwa = nazwa; Sql = sql; Format = format; Sumowanie = sumowanie;
-        Grupowalna = grupowalna;
+        Grupowalna = Wymiar;
     }
 
     /// <summary>
@@ -115,10 +115,10 @@ public class DefinicjaRaportu
     /// are a bar chart and the current year.
     /// </summary>
     public DefinicjaRaportu(string id, EModul modul, string sekcja,
-        string nazwa, string opis, bool wyroznik = false)
+        string nazwa, string opis = "", bool Pulpit = false)
     {
         Id = id; Modul = modul; Sekcja = sekcja;
-        Nazwa = nazwa; Opis = opis; Wyroznik = wyroznik;
+        Nazwa = nazwa; Opis = opis; Wyroznik = Pulpit;
         Miary = new List<Miara>();
         Wymiary = new List<Wymiar>();
         Filtry = new List<DefinicjaFiltru>();

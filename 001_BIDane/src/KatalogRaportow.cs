@@ -34,7 +34,7 @@ public static class KatalogRaportow
         // ===== DOKUMENTY ZAKUPU =====
         new("ZAK-01", EModul.Dokumenty, "Zakupy", "Zakupy w czasie i wg dostawców",
             "Ile i u kogo kupujemy, jak to się zmienia? Wartość faktur zakupu i ich korekt, liczba dokumentów, udział dostawców, korekty — per dostawca, towar, grupa, magazyn, okres."),
-        new("ZAK-02", EModul.Dokumenty, "Zakupy", "Ceny zakupu w czasie",
+        new DefinicjaRaportu("ZAK-02", EModul.Dokumenty, "Zakupy", "Ceny zakupu w czasie",
             "Po ile kupujemy i jak to się zmienia? Średnia, najniższa i najwyższa cena zakupu asortymentu z faktur zakupu — per towar, dostawca, miesiąc; co podrożało wobec poprzedniego okresu.")
             .TakzeW_(EModul.Towary, "Ceny zakupu"),
         new("ZAK-05", EModul.Dokumenty, "Zakupy", "Rejestr dokumentów zakupu",
@@ -57,7 +57,7 @@ public static class KatalogRaportow
             "Za co wydaliśmy towar i nie wystawiliśmy faktury? Realne pieniądze, o których firma zapomina: WZ bez powiązanej faktury z wartością, wiekiem i klientem — lista do zafakturowania.", Pulpit: true),
         new("MAG-06", EModul.Dokumenty, "Magazyn", "Przyjęcia niezafakturowane (PZ bez faktury)",
             "Jaki towar przyjęliśmy bez faktury od dostawcy? PZ bez powiązanej FZ z wartością, wiekiem i dostawcą — koszt i VAT jeszcze niezaksięgowane, zobowiązanie niewidoczne w rozrachunkach; lista do upomnienia się o fakturę."),
-        new("MAG-07", EModul.Dokumenty, "Magazyn", "Wartość magazynu w czasie",
+        new DefinicjaRaportu("MAG-07", EModul.Dokumenty, "Magazyn", "Wartość magazynu w czasie",
             "Ile kapitału było zamrożone w magazynie na koniec każdego miesiąca? Stan i wartość magazynu (jak remanent na dzień) na koniec miesięcy okresu per magazyn lub grupa asortymentu, ze zmianą miesiąc do miesiąca — trend zapasu, którego nexo nie pokazuje dla wielu miesięcy naraz.", Pulpit: true)
             .TakzeW_(EModul.Towary),
 
@@ -66,20 +66,20 @@ public static class KatalogRaportow
             "Ile z każdej dostawy (partii: kod dostawy, PZ / FZ / PW — import, WNT, zakup krajowy, produkcja) sprzedano, ile wróciło od klientów i ile zostało na stanie — dla dostaw z wybranego okresu i sprzedaży z dowolnego okresu (np. dostawa w styczniu, sprzedaż w lipcu).", Pulpit: true),
         new("DST-02", EModul.Dokumenty, "Dostawy", "Sprzedaż z dostaw — z której dostawy i komu",
             "Sprzedaż (ilość, wartość, marża od ceny tej dostawy) z podziałem na dostawy, z których nexo wydał towar: kod dostawy, dokument przyjęcia, miesiąc przyjęcia, klient — także do ustalenia, komu trafiła reklamowana partia.", Pulpit: true),
-        new("DST-03", EModul.Dokumenty, "Dostawy", "Dostawy a dostawca podstawowy z kartoteki",
+        new DefinicjaRaportu("DST-03", EModul.Dokumenty, "Dostawy", "Dostawy a dostawca podstawowy z kartoteki",
             "Od kogo naprawdę kupujemy? Ile przyjęto od dostawcy podstawowego wskazanego w kartotece asortymentu, ile od innych dostawców i który asortyment nie ma dostawcy podstawowego, z wartością i liczbą faktycznych dostawców.", Pulpit: true)
             .TakzeW_(EModul.Kontrahenci),
-        new("DST-04", EModul.Dokumenty, "Dostawy", "Cena przyjęcia a cena deklarowana u dostawcy",
+        new DefinicjaRaportu("DST-04", EModul.Dokumenty, "Dostawy", "Cena przyjęcia a cena deklarowana u dostawcy",
             "Czy kupujemy po cenach z kartoteki? Średnia cena przyjęcia dostaw wobec ceny deklarowanej u dostawcy podstawowego: ile zapłacono więcej lub mniej, które dostawy i którzy dostawcy odbiegają od ceny z kartoteki.", Pulpit: true)
             .TakzeW_(EModul.Towary, "Ceny zakupu"),
 
         // ===== ZWROTY POWIĄZANE SPRZEDAŻY / ZAKUPU =====
         new("ZWR-01", EModul.Dokumenty, "Zwroty", "Zwroty w czasie i przyczyny",
             "Ile wraca od klientów i dlaczego? Wartość i ilość zwrotów (korekty faktur, zwroty do paragonów), wskaźnik zwrotów wobec sprzedaży, przyczyny korekt, czas od sprzedaży do zwrotu — w dniach, tygodniach, miesiącach.", Pulpit: true),
-        new("ZWR-02", EModul.Dokumenty, "Zwroty", "Najczęściej zwracane towary",
+        new DefinicjaRaportu("ZWR-02", EModul.Dokumenty, "Zwroty", "Najczęściej zwracane towary",
             "Które towary klienci oddają najczęściej? Ilość i wartość zwrotów, liczba zwrotów i wskaźnik zwrotów wobec sprzedaży towaru, przyczyny.", Pulpit: true)
             .TakzeW_(EModul.Towary, "Zwroty"),
-        new("ZWR-03", EModul.Dokumenty, "Zwroty", "Klienci, którzy najczęściej zwracają",
+        new DefinicjaRaportu("ZWR-03", EModul.Dokumenty, "Zwroty", "Klienci, którzy najczęściej zwracają",
             "Kto zwraca najwięcej i najczęściej? Wartość i liczba zwrotów oraz wskaźnik zwrotów wobec zakupów klienta — klienci obniżający realną marżę.", Pulpit: true)
             .TakzeW_(EModul.Kontrahenci, "Zwroty"),
         new("ZWR-04", EModul.Dokumenty, "Zwroty", "Zwroty wg dostaw (wadliwe partie)",
@@ -108,7 +108,7 @@ public static class KatalogRaportow
             "Co zamówić, ile i u kogo, żeby nie zabrakło i nie przepłacić? Za ile dni skończy się towar? Średnia sprzedaż dzienna, dni do wyczerpania, czas dostawy, zapas bezpieczeństwa i proponowana ilość.", Pulpit: true),
         new("TOW-08", EModul.Towary, "", "Marża per towar i sprzedaż poniżej kosztu",
             "Na których towarach zarabiamy, na których dokładamy? Przychód, koszt, marża i narzut per towar, pozycje sprzedane poniżej kosztu, marża planowana z cennika vs realizowana.", Pulpit: true),
-        new("TOW-11", EModul.Towary, "", "Sprzedaż wg grup, cech, producentów i dostawców",
+        new DefinicjaRaportu("TOW-11", EModul.Towary, "", "Sprzedaż wg grup, cech, producentów i dostawców",
             "Jak sprzedają się linie produktowe opisane atrybutami kartoteki? Sprzedaż, marża, ilość i stan per grupa, cecha, producent, dostawca, rodzaj asortymentu, stawka VAT, PKWiU.")
             .TakzeW_(EModul.Dokumenty, "Sprzedaż"),
         new("TOW-19", EModul.Towary, "", "Audyt kartoteki towarów",
@@ -127,18 +127,18 @@ public static class KatalogRaportow
             "Kogo tracimy i kto przestał kupować? Klienci bez zakupu dłużej niż ich typowy rytm, z wartością utraconego obrotu, ostatnim zakupem i opiekunem — lista do kontaktu.", Pulpit: true),
         new("KH-07", EModul.Kontrahenci, "", "Marża i rabaty per klient (klienci nierentowni)",
             "Na których klientach zarabiamy, a którzy kosztują (niska marża, duże rabaty, korekty, zwroty, opóźnienia)? Obrót × marża % z podziałem na perły, dużych, ale tanich, oraz małych i drogich w obsłudze.", Pulpit: true),
-        new("KH-08", EModul.Kontrahenci, "", "Sprzedaż wg grup, cech, regionów, branż i opiekunów",
+        new DefinicjaRaportu("KH-08", EModul.Kontrahenci, "", "Sprzedaż wg grup, cech, regionów, branż i opiekunów",
             "Które segmenty klientów są najważniejsze? Obrót, marża, liczba klientów i średni obrót na klienta per grupa, cecha, województwo, kraj, branża, region, źródło pozyskania, istotność klienta, opiekun.")
             .TakzeW_(EModul.Dokumenty, "Sprzedaż"),
         new("KH-09", EModul.Kontrahenci, "", "Karta klienta 360°",
             "Wszystko o jednym kliencie na jednym ekranie — przed telefonem, przed negocjacją: dane i kontakt, obrót i marża 24 mies., segment RFM, ostatnie dokumenty, top asortyment, pozycje, których przestał kupować, należności i historia płatności.", Pulpit: true),
-        new("KH-11", EModul.Kontrahenci, "", "Należności i limity kredytowe per klient",
+        new DefinicjaRaportu("KH-11", EModul.Kontrahenci, "", "Należności i limity kredytowe per klient",
             "Kto ile jest winien, kto przekracza limit, komu wstrzymać sprzedaż? Saldo, przeterminowane, najstarsza należność, limit kredytu kupieckiego i jego wykorzystanie, lista alarmowa przekroczeń.")
             .TakzeW_(EModul.Finanse),
-        new("KH-12", EModul.Kontrahenci, "", "Terminowość płatności per klient (scoring)",
+        new DefinicjaRaportu("KH-12", EModul.Kontrahenci, "", "Terminowość płatności per klient (scoring)",
             "Kto płaci na czas, a kto zawsze się spóźnia? Średnie i maksymalne opóźnienie, % dokumentów po terminie, trend i rekomendowany termin płatności oraz limit.", Pulpit: true)
             .TakzeW_(EModul.Finanse),
-        new("KH-13", EModul.Kontrahenci, "", "Dostawcy — ranking, korekty, zobowiązania",
+        new DefinicjaRaportu("KH-13", EModul.Kontrahenci, "", "Dostawcy — ranking, korekty, zobowiązania",
             "U kogo kupujemy najwięcej i komu ile jesteśmy winni? Obrót zakupowy, udział i klasa ABC, korekty, liczba asortymentów z dostawcą podstawowym i otwarte zobowiązania per dostawca.")
             .TakzeW_(EModul.Dokumenty, "Zakupy"),
         new("KH-17", EModul.Kontrahenci, "", "Audyt kartoteki kontrahentów",

@@ -21,9 +21,9 @@ namespace BI.Dane.Raporty
         public bool Domyslna { get; set; }
         public string[] Joiny { get; set; }
 
-        public Miara(string id, string nazwa, string sql, EFormat format, ESumowanie sumowanie = ESumowanie.Suma, bool domyslna = true, string opis = null)
+        public Miara(string id, string nazwa, string sql, EFormat format, ESumowanie sumowanie = ESumowanie.Suma, bool Domyslna = true, string Opis = null)
         {
-            Id = id; Nazwa = nazwa; Sql = sql; Format = format; Sumowanie = sumowanie; Domyslna = domyslna; Opis = opis;
+            Id = id; Nazwa = nazwa; Sql = sql; Format = format; Sumowanie = sumowanie; this.Domyslna = Domyslna; this.Opis = Opis;
         }
 
         /// <summary>
@@ -112,9 +112,9 @@ namespace BI.Dane.Raporty
         /// A free filter has no dictionary; its type and optional default text come from the
         /// caller.
         /// </summary>
-        public DefinicjaFiltru(string id, string nazwa, ETypFiltru typ, string sqlSzablon, string domyslna = null)
+        public DefinicjaFiltru(string id, string nazwa, ETypFiltru typ, string Sql = null, string Domyslna = null)
         {
-            Id = id; Nazwa = nazwa; Typ = typ; SqlSzablon = sqlSzablon; Domyslna = domyslna; Slownik = ESlownik.Brak;
+            Id = id; Nazwa = nazwa; Typ = typ; SqlSzablon = Sql; this.Domyslna = Domyslna; Slownik = ESlownik.Brak;
         }
 
         public DefinicjaFiltru Wymaga(params string[] joiny)     { Joiny = joiny; return this; }

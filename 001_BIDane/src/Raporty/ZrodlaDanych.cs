@@ -98,6 +98,12 @@ public static class SqlWspolne
         "    CASE WHEN x.korekta = 0 AND d.SkutekMagazynowy <> 3 AND p.KosztDlaMarzy = 0 AND ra.StanyMagazynowe = 1 THEN 1 ELSE 0 END AS szac,\n" +
         "    ISNULL(p.Cena_RabatProcent, 0) * 100 AS rabat_proc) w";
 
+    /// <summary>Pozycje jednego dokumentu liczone jak w raportach, z asortymentem z historii, jednostką i stawką VAT.</summary>
+    public const string SkadPozycji = FromPozycjiHandlowych + "\n" +
+        "LEFT JOIN ModelDanychContainer.AsortymentyHistoria ah ON ah.Id = p.AsortymentWybranyId\n" +
+        "LEFT JOIN ModelDanychContainer.JednostkiMiar jm ON jm.Id = p.JednostkaMiaryId\n" +
+        "LEFT JOIN ModelDanychContainer.StawkiVat vp ON vp.Id = p.StawkaVatId";
+
     /// <summary>Nazwa skrócona oraz pełna nazwa kontrahenta.</summary>
     public const string NazwaKontrahenta = "k.NazwaSkrocona";
     /// <summary>
@@ -220,4 +226,38 @@ public static class SqlWspolne
             default:                    return kolumnaDaty;
         }
     }
+}
+
+/// <summary>
+/// Źródła danych raportów.
+/// </summary>
+public static class Zrodla
+{
+    public static readonly ZrodloDanych Sprzedaz = new ZrodloDanych("sprzedaz", "FROM ModelDanychContainer.Dokumenty d WHERE 1=1 {okres}{filtry}");
+    public static readonly ZrodloDanych SprzedazNaglowki = new ZrodloDanych("sprzedaz_nag", "FROM ModelDanychContainer.Dokumenty d WHERE 1=1 {okres}{filtry}");
+    public static readonly ZrodloDanych Zakup = new ZrodloDanych("zakup", "FROM ModelDanychContainer.Dokumenty d WHERE 1=1 {okres}{filtry}");
+    public static readonly ZrodloDanych ZakupNaglowki = new ZrodloDanych("zakup_nag", "FROM ModelDanychContainer.Dokumenty d WHERE 1=1 {okres}{filtry}");
+    public static readonly ZrodloDanych Zamowienia = new ZrodloDanych("zam", "FROM ModelDanychContainer.Dokumenty d WHERE 1=1 {okres}{filtry}");
+    public static readonly ZrodloDanych RealizacjaZk = new ZrodloDanych("realizacja_zk", "FROM ModelDanychContainer.Dokumenty d WHERE 1=1 {okres}{filtry}");
+    public static readonly ZrodloDanych RealizacjaZd = new ZrodloDanych("realizacja_zd", "FROM ModelDanychContainer.Dokumenty d WHERE 1=1 {okres}{filtry}");
+    public static readonly ZrodloDanych DokMagazynowe = new ZrodloDanych("dokmag", "FROM ModelDanychContainer.Dokumenty d WHERE 1=1 {okres}{filtry}");
+    public static readonly ZrodloDanych WzBezFaktury = new ZrodloDanych("wz_bez_faktury", "FROM ModelDanychContainer.Dokumenty d WHERE 1=1 {okres}{filtry}");
+    public static readonly ZrodloDanych PzBezFaktury = new ZrodloDanych("pz_bez_faktury", "FROM ModelDanychContainer.Dokumenty d WHERE 1=1 {okres}{filtry}");
+    public static readonly ZrodloDanych WartoscWCzasie = new ZrodloDanych("wartosc_w_czasie", "FROM ModelDanychContainer.Dokumenty d WHERE 1=1 {okres}{filtry}");
+    public static readonly ZrodloDanych Stany = new ZrodloDanych("stany", "FROM ModelDanychContainer.Dokumenty d WHERE 1=1 {okres}{filtry}");
+    public static readonly ZrodloDanych StanyNaDzien = new ZrodloDanych("stany_na_dzien", "FROM ModelDanychContainer.Dokumenty d WHERE 1=1 {okres}{filtry}");
+    public static readonly ZrodloDanych StanyRotacja = new ZrodloDanych("stany_rotacja", "FROM ModelDanychContainer.Dokumenty d WHERE 1=1 {okres}{filtry}");
+    public static readonly ZrodloDanych Towary = new ZrodloDanych("towary", "FROM ModelDanychContainer.Dokumenty d WHERE 1=1 {okres}{filtry}");
+    public static readonly ZrodloDanych Kontrahenci = new ZrodloDanych("kontrahenci", "FROM ModelDanychContainer.Dokumenty d WHERE 1=1 {okres}{filtry}");
+    public static readonly ZrodloDanych KontrahenciZObrotem = new ZrodloDanych("kontrahenci_okres", "FROM ModelDanychContainer.Dokumenty d WHERE 1=1 {okres}{filtry}");
+    public static readonly ZrodloDanych Rozrachunki = new ZrodloDanych("rozrachunki", "FROM ModelDanychContainer.Dokumenty d WHERE 1=1 {okres}{filtry}");
+    public static readonly ZrodloDanych Splaty = new ZrodloDanych("splaty", "FROM ModelDanychContainer.Dokumenty d WHERE 1=1 {okres}{filtry}");
+    public static readonly ZrodloDanych DostawyRozchod = new ZrodloDanych("dostawy_rozchod", "FROM ModelDanychContainer.Dokumenty d WHERE 1=1 {okres}{filtry}");
+    public static readonly ZrodloDanych DostawySprzedaz = new ZrodloDanych("dostawy_sprzedaz", "FROM ModelDanychContainer.Dokumenty d WHERE 1=1 {okres}{filtry}");
+    public static readonly ZrodloDanych Zwroty = new ZrodloDanych("zwroty", "FROM ModelDanychContainer.Dokumenty d WHERE 1=1 {okres}{filtry}");
+
+    public static string JoinFakturyZakupu(string dok, string fz) => "LEFT JOIN ModelDanychContainer.Dokumenty " + fz + " ON 1 = 0";
+    public static string RodzajPrzyjecia(string dok, string fz) => "5";
+    public static string TransakcjaDostawy(string dok, string fz) => "NULL";
+    public const string SqlRuchyPartiiDrazenie = "SELECT NULL AS data";
 }

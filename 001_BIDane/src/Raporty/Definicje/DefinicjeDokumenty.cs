@@ -528,7 +528,7 @@ public static class DefinicjeDokumenty
         }
         // A pivoted result has no single "wartosc" column per row, and a result without that
         // measure has nothing to compare, so the table is left unchanged in both cases.
-        if (!w.Tabela.Columns.Contains("wartosc") || par.Przestawna != EPrzestawna.Brak) return;
+        if (!w.Tabela.Columns.Contains("wartosc") || par.Przestawna != EGranulacja.Brak) return;
 
         // klucz tego samego wiersza: kolumny wymiarów poza czasem (magazyn, grupa asortymentu...)
         var innePoKluczu = w.KolumnyWymiarow.Where(k => k != czas)

@@ -1,5 +1,3 @@
-using BI.Dane.Raporty.Planista;
-
 namespace BI.Dane.Raporty.Definicje;
 
 /// <summary>
@@ -43,14 +41,14 @@ public static class DefinicjeDostawcow
     /// code, while the grouping expression turns it into a label from Zgodnosci; the CASE needs the
     /// "dost" join, because it reads dsx.
     /// </summary>
-    private static Wymiar WymiarZgodnosci() => new(
-            Id: "zgodnosc",
-            TekstWbudowany: "Dostawca wobec kartoteki",
-            ExprSql: ZgodnoscSql,
-            ExprGroupSql: DefinicjeDostaw.EtykietaCase(
+    private static Wymiar WymiarZgodnosci() => new Wymiar(
+            id: "zgodnosc",
+            nazwa: "Dostawca wobec kartoteki",
+            sqlKlucz: ZgodnoscSql,
+            sqlEtykieta: DefinicjeDostaw.EtykietaCase(
                 $"({ZgodnoscSql})",
                 Zgodnosci),
-            Granulacja: EGranulacja.Brak)
+            granulacja: EGranulacja.Brak)
         .Wymaga("dost")
         .ZOpisem(
             "Czy dostawca dokumentu przyjęcia (PZ / FZ) jest dostawcą podstawowym z kartoteki asortymentu, innym dostawcą, czy asortyment nie ma dostawcy podstawowego.");
@@ -67,25 +65,25 @@ public static class DefinicjeDostawcow
         // Switched on by default, so zgodność 4 (no supplier) only shows when the user turns this
         // off.
         yield return new DefinicjaFiltru(
-                Id: "tylko_zakupy",
-                TekstWbudowany: "Tylko zakupy (PZ / FZ)",
-                Typ: ETypFiltru.Przelacznik,
-                ExprWhere: "d.KlasaDokumentu = 'DokumentPZ'",
-                DomyslnaStr: "1")
+                id: "tylko_zakupy",
+                nazwa: "Tylko zakupy (PZ / FZ)",
+                typ: ETypFiltru.Przelacznik,
+                Sql: "d.KlasaDokumentu = 'DokumentPZ'",
+                Domyslna: "1")
             .Wierzch()
             .ZOpisem(
                 "Włączone: tylko dokumenty przyjęcia od dostawcy (PZ, także do FZ). Wyłączone: także produkcja (PW) i inne przyjęcia, które nie mają dostawcy.");
         // Values chosen by the user are substituted for {in} and compared with the CASE result, so
         // they must be the Zgodnosci keys.
         yield return new DefinicjaFiltru(
-                Id: "zgodnosc",
-                TekstWbudowany: "Dostawca wobec kartoteki",
-                Typ: ESlownik.Brak,
-                ExprWhere: $"({ZgodnoscSql}) IN ({{in}})")
+                id: "zgodnosc",
+                nazwa: "Dostawca wobec kartoteki",
+                slownik: ESlownik.Brak,
+                sqlSzablon: $"({ZgodnoscSql}) IN ({{in}})")
             { Pozycje = DefinicjeDostaw.Pozycje(Zgodnosci) }
             .Wymaga("dost")
             .Wierzch();
-        foreach (var f in DefinicjeDostaw.FiltryRozchodu(tworzenie: false))
+        foreach (var f in DefinicjeDostaw.FiltryRozchodu(zeSposobem: false))
         {
             yield return f;
         }
@@ -114,67 +112,67 @@ public static class DefinicjeDostawcow
         var bazowe = DefinicjeDostaw.MiaryRozchodu().ToDictionary(m => m.Id);
         yield return bazowe["przyjeto"];
         yield return new Miara(
-            Id: "od_podst",
-            TekstWbudowany: "Od dostawcy podstawowego (ilość)",
-            ExprSql: IloscGdy(1),
-            Format: EFormat.Ilosc,
-            Sumowanie: ESumowanie.Suma,
-            Domyslnie: true,
+            id: "od_podst",
+            nazwa: "Od dostawcy podstawowego (ilość)",
+            sql: IloscGdy(1),
+            format: EFormat.Ilosc,
+            sumowanie: ESumowanie.Suma,
+            Domyslna: true,
             Opis: "Ilość przyjęta od dostawcy wskazanego w kartotece asortymentu jako podstawowy.").Wymaga("dost");
         yield return new Miara(
-            Id: "poza_podst",
-            TekstWbudowany: "Od innego dostawcy (ilość)",
-            ExprSql: IloscGdy(2),
-            Format: EFormat.Ilosc,
-            Sumowanie: ESumowanie.Suma,
-            Domyslnie: true,
+            id: "poza_podst",
+            nazwa: "Od innego dostawcy (ilość)",
+            sql: IloscGdy(2),
+            format: EFormat.Ilosc,
+            sumowanie: ESumowanie.Suma,
+            Domyslna: true,
             Opis: "Ilość przyjęta od dostawcy innego niż podstawowy z kartoteki - zakupy poza umową lub nieaktualna kartoteka.").Wymaga("dost");
         // Recomputed from "poza_podst" and "przyjeto" in totals instead of summing row
         // percentages; a row with zero received quantity gives NULL, not an error.
         yield return new Miara(
-            Id: "poza_proc",
-            TekstWbudowany: "Od innego dostawcy % przyjęcia",
-            ExprSql: $"{IloscGdy(2)} / NULLIF(SUM(a.Ilosc), 0) * 100",
-            Format: EFormat.Procent,
-            Sumowanie: ESumowanie.Przelicz,
-            Domyslnie: true,
+            id: "poza_proc",
+            nazwa: "Od innego dostawcy % przyjęcia",
+            sql: $"{IloscGdy(2)} / NULLIF(SUM(a.Ilosc), 0) * 100",
+            format: EFormat.Procent,
+            sumowanie: ESumowanie.Przelicz,
+            Domyslna: true,
             Opis: "Jaka część przyjętej ilości przyszła od innego dostawcy niż podstawowy.").Przelicz("poza_podst", "przyjeto").Wymaga("dost");
         yield return new Miara(
-            Id: "bez_podst",
-            TekstWbudowany: "Asortyment bez dostawcy podstawowego (ilość)",
-            ExprSql: IloscGdy(3),
-            Format: EFormat.Ilosc,
-            Sumowanie: ESumowanie.Suma,
+            id: "bez_podst",
+            nazwa: "Asortyment bez dostawcy podstawowego (ilość)",
+            sql: IloscGdy(3),
+            format: EFormat.Ilosc,
+            sumowanie: ESumowanie.Suma,
             Opis: "Przyjęcia asortymentu, który w kartotece nie ma dostawcy podstawowego - kandydat do uzupełnienia kartoteki.").Wymaga("dost");
         // Repeats the WartoscPartii expression inline; it must stay identical to it, or this value
         // stops matching the part of wart_przyjecia coming from other suppliers.
         yield return new Miara(
-            Id: "wart_poza",
-            TekstWbudowany: "Wartość przyjęcia od innych dostawców",
-            ExprSql: $"SUM(CASE WHEN {ZgodnoscSql} = 2 THEN ROUND(a.Ilosc * cp.cena, 2) ELSE 0 END)",
-            Format: EFormat.Kwota,
-            Sumowanie: ESumowanie.Suma,
-            Domyslnie: true,
+            id: "wart_poza",
+            nazwa: "Wartość przyjęcia od innych dostawców",
+            sql: $"SUM(CASE WHEN {ZgodnoscSql} = 2 THEN ROUND(a.Ilosc * cp.cena, 2) ELSE 0 END)",
+            format: EFormat.Kwota,
+            sumowanie: ESumowanie.Suma,
+            Domyslna: true,
             Opis: "Ilość × cena przyjęcia partii dla dostaw od innego dostawcy niż podstawowy (PLN).").Wymaga("dost");
         yield return bazowe["wart_przyjecia"];
         // COUNT DISTINCT ignores NULL, so receipts without a supplier (zgodność 4) do not add to
         // the count; distinct counts cannot be summed across rows, hence no totalling.
         yield return new Miara(
-            Id: "dostawcy",
-            TekstWbudowany: "Dostawcy (faktyczni)",
-            ExprSql: "COUNT(DISTINCT d.PodmiotId)",
-            Format: EFormat.Liczba,
-            Sumowanie: ESumowanie.Brak,
-            Domyslnie: true,
+            id: "dostawcy",
+            nazwa: "Dostawcy (faktyczni)",
+            sql: "COUNT(DISTINCT d.PodmiotId)",
+            format: EFormat.Liczba,
+            sumowanie: ESumowanie.Brak,
+            Domyslna: true,
             Opis: "Ilu różnych dostawców dostarczało ten asortyment (dokumenty PZ / FZ).");
         // Counts only suppliers that differ from the primary one; the CASE gives NULL for every
         // other zgodność, and COUNT DISTINCT skips those.
         yield return new Miara(
-            Id: "dostawcy_inni",
-            TekstWbudowany: "Inni dostawcy niż podstawowy",
-            ExprSql: $"COUNT(DISTINCT CASE WHEN {ZgodnoscSql} = 2 THEN d.PodmiotId END)",
-            Format: EFormat.Liczba,
-            Sumowanie: ESumowanie.Brak).Wymaga("dost");
+            id: "dostawcy_inni",
+            nazwa: "Inni dostawcy niż podstawowy",
+            sql: $"COUNT(DISTINCT CASE WHEN {ZgodnoscSql} = 2 THEN d.PodmiotId END)",
+            format: EFormat.Liczba,
+            sumowanie: ESumowanie.Brak).Wymaga("dost");
         yield return bazowe["dostawy"];
     }
 
@@ -210,100 +208,100 @@ public static class DefinicjeDostawcow
         var bazowe = DefinicjeDostaw.MiaryRozchodu().ToDictionary(m => m.Id);
         yield return bazowe["przyjeto"];
         yield return new Miara(
-            Id: "wart_przyjecia",
-            TekstWbudowany: "Wartość przyjęcia",
-            ExprSql: $"SUM({WartoscPartii})",
-            Format: EFormat.Kwota,
-            Sumowanie: ESumowanie.Suma,
-            Domyslnie: true,
+            id: "wart_przyjecia",
+            nazwa: "Wartość przyjęcia",
+            sql: $"SUM({WartoscPartii})",
+            format: EFormat.Kwota,
+            sumowanie: ESumowanie.Suma,
+            Domyslna: true,
             Opis: "Ilość przyjęta × cena jednostkowa przyjęcia partii (PLN, po korektach kosztu i z kosztami dodatkowymi).");
         // Uses the same per-batch rounding as wart_przyjecia, so the average ties exactly to value
         // divided by quantity and recomputes from them in totals.
         yield return new Miara(
-            Id: "sr_cena",
-            TekstWbudowany: "Średnia cena przyjęcia",
-            ExprSql: $"SUM({WartoscPartii}) / NULLIF(SUM(a.Ilosc), 0)",
-            Format: EFormat.Kwota,
-            Sumowanie: ESumowanie.Przelicz,
-            Domyslnie: true,
+            id: "sr_cena",
+            nazwa: "Średnia cena przyjęcia",
+            sql: $"SUM({WartoscPartii}) / NULLIF(SUM(a.Ilosc), 0)",
+            format: EFormat.Kwota,
+            sumowanie: ESumowanie.Przelicz,
+            Domyslna: true,
             Opis: "Wartość przyjęcia / ilość: średnia ważona cena jednostkowa (PLN netto).").Przelicz("wart_przyjecia", "przyjeto");
         yield return new Miara(
-            Id: "il_porown",
-            TekstWbudowany: "Ilość z ceną deklarowaną",
-            ExprSql: SumaGdyDeklarowana("a.Ilosc"),
-            Format: EFormat.Ilosc,
-            Sumowanie: ESumowanie.Suma,
+            id: "il_porown",
+            nazwa: "Ilość z ceną deklarowaną",
+            sql: SumaGdyDeklarowana("a.Ilosc"),
+            format: EFormat.Ilosc,
+            sumowanie: ESumowanie.Suma,
             Opis: "Ilość przyjęta asortymentu, który ma w kartotece cenę deklarowaną u dostawcy podstawowego (PLN netto) - tylko ona wchodzi do porównania.").Wymaga("dost", "wdd");
         yield return new Miara(
-            Id: "wart_porown",
-            TekstWbudowany: "Wartość przyjęcia (porównywana)",
-            ExprSql: SumaGdyDeklarowana(WartoscPartii),
-            Format: EFormat.Kwota,
-            Sumowanie: ESumowanie.Suma,
+            id: "wart_porown",
+            nazwa: "Wartość przyjęcia (porównywana)",
+            sql: SumaGdyDeklarowana(WartoscPartii),
+            format: EFormat.Kwota,
+            sumowanie: ESumowanie.Suma,
             Opis: "Wartość przyjęcia dostaw z ceną deklarowaną w kartotece.").Wymaga("dost", "wdd");
         yield return new Miara(
-            Id: "wart_dekl",
-            TekstWbudowany: "Wartość wg ceny deklarowanej",
-            ExprSql: SumaGdyDeklarowana($"ROUND(a.Ilosc * {DeklSql}, 2)"),
-            Format: EFormat.Kwota,
-            Sumowanie: ESumowanie.Suma,
-            Domyslnie: true,
+            id: "wart_dekl",
+            nazwa: "Wartość wg ceny deklarowanej",
+            sql: SumaGdyDeklarowana($"ROUND(a.Ilosc * {DeklSql}, 2)"),
+            format: EFormat.Kwota,
+            sumowanie: ESumowanie.Suma,
+            Domyslna: true,
             Opis: "Ile kosztowałyby te dostawy po cenie deklarowanej u dostawcy podstawowego z kartoteki.").Wymaga("dost", "wdd");
         // Weighted by quantity rather than averaging unit prices: 10 units at 4.00 and 30 units at
         // 6.00 give (40 + 180) / 40 = 5.50, not 5.00. Without the NULLIF, a row with no declared
         // quantity would fail with division by zero.
         yield return new Miara(
-            Id: "cena_dekl",
-            TekstWbudowany: "Cena deklarowana",
-            ExprSql: SumaGdyDeklarowana($"ROUND(a.Ilosc * {DeklSql}, 2)")
+            id: "cena_dekl",
+            nazwa: "Cena deklarowana",
+            sql: SumaGdyDeklarowana($"ROUND(a.Ilosc * {DeklSql}, 2)")
                      + " / NULLIF(" + SumaGdyDeklarowana("a.Ilosc") + ", 0)",
-            Format: EFormat.Kwota,
-            Sumowanie: ESumowanie.Przelicz,
-            Domyslnie: true,
+            format: EFormat.Kwota,
+            sumowanie: ESumowanie.Przelicz,
+            Domyslna: true,
             Opis: "Cena deklarowana u dostawcy podstawowego z kartoteki (PLN netto); przy kilku asortymentach w wierszu - średnia ważona ilością.").Przelicz("wart_dekl", "il_porown").Wymaga("dost", "wdd");
         // Each side is rounded to the grosz per batch before subtracting, so the difference equals
         // wart_porown minus wart_dekl exactly in every row and total.
         yield return new Miara(
-            Id: "roznica",
-            TekstWbudowany: "Zapłacono więcej (+) / mniej (-) niż wg ceny deklarowanej",
-            ExprSql: SumaGdyDeklarowana($"{WartoscPartii} - ROUND(a.Ilosc * {DeklSql}, 2)"),
-            Format: EFormat.Kwota,
-            Sumowanie: ESumowanie.Suma,
-            Domyslnie: true,
+            id: "roznica",
+            nazwa: "Zapłacono więcej (+) / mniej (-) niż wg ceny deklarowanej",
+            sql: SumaGdyDeklarowana($"{WartoscPartii} - ROUND(a.Ilosc * {DeklSql}, 2)"),
+            format: EFormat.Kwota,
+            sumowanie: ESumowanie.Suma,
+            Domyslna: true,
             Opis: "Wartość przyjęcia minus wartość wg ceny deklarowanej (tylko dostawy z ceną deklarowaną w kartotece).").Wymaga("dost", "wdd");
         // Both sums are limited to deliveries with a declared price, so batches without one shift
         // neither side. Example: received 1 050.00, declared value 1 000.00, difference 50.00,
         // which is 5 %. NULLIF returns NULL rather than a division error when the declared value
         // is zero.
         yield return new Miara(
-            Id: "roznica_proc",
-            TekstWbudowany: "Różnica % ceny deklarowanej",
-            ExprSql: SumaGdyDeklarowana($"{WartoscPartii} - ROUND(a.Ilosc * {DeklSql}, 2)")
+            id: "roznica_proc",
+            nazwa: "Różnica % ceny deklarowanej",
+            sql: SumaGdyDeklarowana($"{WartoscPartii} - ROUND(a.Ilosc * {DeklSql}, 2)")
                      + " / NULLIF(" + SumaGdyDeklarowana($"ROUND(a.Ilosc * {DeklSql}, 2)") + ", 0) * 100",
-            Format: EFormat.Procent,
-            Sumowanie: ESumowanie.Przelicz,
-            Domyslnie: true,
+            format: EFormat.Procent,
+            sumowanie: ESumowanie.Przelicz,
+            Domyslna: true,
             Opis: "O ile procent cena przyjęcia odbiega od ceny deklarowanej.").Przelicz("roznica", "wart_dekl").Wymaga("dost", "wdd");
         // DeklSql yields NULL for gross, foreign-currency or missing declared prices, so the
         // comparison is unknown and the batch counts 0 here, not as dearer. The half-grosz
         // tolerance keeps rounding noise out: with declared 10.00, a batch at 10.004 is not
         // counted, one at 10.006 is.
         yield return new Miara(
-            Id: "drozej",
-            TekstWbudowany: "Dostawy drożej niż deklarowana",
-            ExprSql: $"SUM(CASE WHEN cp.cena > {DeklSql} + {TolerancjaCeny} THEN 1 ELSE 0 END)",
-            Format: EFormat.Liczba,
-            Sumowanie: ESumowanie.Suma,
-            Domyslnie: true,
+            id: "drozej",
+            nazwa: "Dostawy drożej niż deklarowana",
+            sql: $"SUM(CASE WHEN cp.cena > {DeklSql} + {TolerancjaCeny} THEN 1 ELSE 0 END)",
+            format: EFormat.Liczba,
+            sumowanie: ESumowanie.Suma,
+            Domyslna: true,
             Opis: "Liczba partii przyjętych po cenie wyższej niż deklarowana (powyżej pół grosza).").Wymaga("dost", "wdd");
         // Mirror of "drozej" with the same tolerance; a batch inside ±0.005 of the declared price
         // is counted in neither measure.
         yield return new Miara(
-            Id: "taniej",
-            TekstWbudowany: "Dostawy taniej niż deklarowana",
-            ExprSql: $"SUM(CASE WHEN cp.cena < {DeklSql} - {TolerancjaCeny} THEN 1 ELSE 0 END)",
-            Format: EFormat.Liczba,
-            Sumowanie: ESumowanie.Suma).Wymaga("dost", "wdd");
+            id: "taniej",
+            nazwa: "Dostawy taniej niż deklarowana",
+            sql: $"SUM(CASE WHEN cp.cena < {DeklSql} - {TolerancjaCeny} THEN 1 ELSE 0 END)",
+            format: EFormat.Liczba,
+            sumowanie: ESumowanie.Suma).Wymaga("dost", "wdd");
         yield return bazowe["dostawy"];
     }
 
@@ -320,19 +318,19 @@ public static class DefinicjeDostawcow
             .Wymiary_(DefinicjeDostaw.WymiaryRozchodu())
             .Filtry_(FiltryKartoteki())
             .Filtr(new DefinicjaFiltru(
-                Id: "tylko_z_cena",
-                TekstWbudowany: "Tylko asortyment z ceną deklarowaną",
-                Typ: ETypFiltru.Przelacznik,
-                ExprWhere: $"{DeklSql} IS NOT NULL",
-                DomyslnaStr: "1")
+                id: "tylko_z_cena",
+                nazwa: "Tylko asortyment z ceną deklarowaną",
+                typ: ETypFiltru.Przelacznik,
+                Sql: $"{DeklSql} IS NOT NULL",
+                Domyslna: "1")
                 .Wymaga("dost", "wdd")
                 .ZOpisem("Włączone: tylko dostawy asortymentu, który ma w kartotece cenę deklarowaną u dostawcy podstawowego (PLN netto). Wyłączone: wszystkie dostawy, porównanie tylko tam, gdzie cena jest."))
             .Filtr(new DefinicjaFiltru(
-                Id: "tylko_roznica",
-                TekstWbudowany: "Tylko dostawy w innej cenie niż deklarowana",
-                Typ: ETypFiltru.Przelacznik,
-                ExprWhere: $"ABS(cp.cena - {DeklSql}) > {TolerancjaCeny}",
-                DomyslnaStr: "0")
+                id: "tylko_roznica",
+                nazwa: "Tylko dostawy w innej cenie niż deklarowana",
+                typ: ETypFiltru.Przelacznik,
+                Sql: $"ABS(cp.cena - {DeklSql}) > {TolerancjaCeny}",
+                Domyslna: "0")
                 .Wymaga("dost", "wdd"))
             .Domyslnie("towar")
             .SortujPo("roznica")

@@ -1,7 +1,3 @@
-using BI.Dane.Definicje;
-using BI.Dane.Raporty.Katalog;
-using BI.Dane.Raporty.Silnik;
-
 namespace BI.Dane.Raporty.Definicje
 {
     /// <summary>

@@ -69,12 +69,12 @@ public static class DefinicjeKontrahenci
     /// The delay measure is aggregated with MAX over the "opl" join, which gives one value per
     /// customer.
     /// </summary>
-    private static Miara MiaraOpoznienia() => new(
+    private static Miara MiaraOpoznienia() => new Miara(
         "opoznienie", "Śr. opóźnienie płatności (dni)", "MAX(opl.sr_opoznienie)",
         EFormat.Dni, ESumowanie.Max, Domyslna: true,
         Opis: "Średnie opóźnienie spłat należności tego kontrahenta z ostatnich 365 dni, ważone kwotą (jak KH-12); ujemne = płaci przed terminem; puste = brak spłat.").Wymaga("opl");
 
-    private static Miara MiaraScoringu() => new(
+    private static Miara MiaraScoringu() => new Miara(
         "scoring", "Scoring płatniczy",
         "CASE WHEN MAX(opl.sr_opoznienie) IS NULL THEN '' WHEN MAX(opl.sr_opoznienie) <= 0 THEN 'A' WHEN MAX(opl.sr_opoznienie) <= 7 THEN 'B' WHEN MAX(opl.sr_opoznienie) <= 30 THEN 'C' ELSE 'D' END",
         EFormat.Tekst, ESumowanie.Brak, Domyslna: true,

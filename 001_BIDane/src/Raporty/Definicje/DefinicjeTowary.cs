@@ -1,5 +1,4 @@
 using System.Data;
-using BI.Dane.Core;
 
 namespace BI.Dane.Raporty.Definicje;
 

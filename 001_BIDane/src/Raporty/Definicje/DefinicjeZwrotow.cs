@@ -63,14 +63,14 @@ public static class DefinicjeZwrotow
         // Grouping is by the reason id; reasons missing from the dictionary fall under one label.
         yield return new Wymiar("przyczyna", "Przyczyna zwrotu", "pk.PrzyczynaKorekty_Id", "ISNULL(prz.Nazwa, '(nie podano)')", EGranulacja.Brak)
             .Wymaga("prz")
-            .ZOpisem("Przyczyna korekty z pozycji korekty (słownik „Przyczyny korekt” nexo).", ogolne: false);
+            .ZOpisem("Przyczyna korekty z pozycji korekty (słownik „Przyczyny korekt” nexo).", wieleDoWielu: false);
         yield return new Wymiar("rodzaj_zwrotu", "Rodzaj zwrotu", "d.Symbol", "CASE WHEN d.SposobKorygowania = 2 THEN 'zwrot do paragonu (' + d.Symbol + ')' ELSE 'korekta faktury (' + d.Symbol + ')' END", EGranulacja.Brak);
         // The numeric key sorts the buckets, and the 9 puts rows without a sales document last;
         // the labels carry matching prefixes so text sorting agrees.
         yield return new Wymiar("dni_do_zwrotu", "Czas od sprzedaży do zwrotu", "CASE WHEN w.dni IS NULL THEN 9 WHEN w.dni <= 14 THEN 1 WHEN w.dni <= 30 THEN 2 WHEN w.dni <= 60 THEN 3 WHEN w.dni <= 90 THEN 4 ELSE 5 END", "CASE WHEN w.dni IS NULL THEN '9. brak dokumentu sprzedaży' WHEN w.dni <= 14 THEN '1. do 14 dni' WHEN w.dni <= 30 THEN '2. 15–30 dni' WHEN w.dni <= 60 THEN '3. 31–60 dni' WHEN w.dni <= 90 THEN '4. 61–90 dni' ELSE '5. ponad 90 dni' END", EGranulacja.Brak);
         yield return new Wymiar("dok_sprzedazy", "Dokument sprzedaży (zwracany)", "ds.Id", "ds.NumerWewnetrzny_PelnaSygnatura", EGranulacja.Brak);
 
-        foreach (var w in Wspolne.Towar(zProducentem: true))
+        foreach (var w in Wspolne.Towar(pozycje: true))
             yield return w;
         foreach (var w in Wspolne.Kontrahent("Klient"))
             yield return w;
@@ -109,7 +109,7 @@ public static class DefinicjeZwrotow
         .Wymiary_(Wspolne.Czas())
         .Wymiary_(Wspolne.Dokument())
         .Wymiary_(Wspolne.Kontrahent("Klient"))
-        .Wymiary_(Wspolne.Towar(zProducentem: true))
+        .Wymiary_(Wspolne.Towar(pozycje: true))
         .Filtry_(Wspolne.FiltryDokumentu(ESlownik.TypyDokSprzedazy))
         .Filtry_(Wspolne.FiltryKontrahenta())
         .Filtry_(Wspolne.FiltryTowaru())

@@ -254,7 +254,7 @@ public static class Wspolne
     /// Klucz wiersza = złączenie tekstowych wartości podanych kolumn
     /// (kultura niezmienna, separator US).
     /// </summary>
-    public static string KluczWiersza(System.Data.DataRow r, System.Collections.Generic.IList<string> kolumny)
+    public static string KluczWiersza(System.Data.DataRow r, System.Collections.Generic.IReadOnlyList<string> kolumny)
         => string.Join("\u001F", System.Linq.Enumerable.Select(kolumny, k =>
             r[k] == System.DBNull.Value ? "" :
             System.Convert.ToString(r[k], System.Globalization.CultureInfo.InvariantCulture)));
