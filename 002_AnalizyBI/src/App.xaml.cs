@@ -1,5 +1,4 @@
 using ApiNexoDodatki;
-using FontAwesome.WPF;
 using System;
 using System.Windows;
 

@@ -1,6 +1,5 @@
 using ApiNexoDodatki;
 using System.Collections.Concurrent;
-using FontAwesome.WPF;
 using System;
 using System.Linq;
 using System.Windows;

@@ -23,11 +23,11 @@ namespace AnalizyBI.Raporty
         {
             switch (f)
             {
-                case EFormat.Liczba2: return "{0:N2}";
-                case EFormat.Liczba3: return "{0:#,##0.###}";
+                case EFormat.Kwota: return "{0:N2}";
+                case EFormat.Ilosc: return "{0:#,##0.###}";
                 case EFormat.Procent: return "{0:N1} %";
-                case EFormat.Cal: return "{0:N0}";
-                case EFormat.Fte: return "{0:N0}";
+                case EFormat.Liczba: return "{0:N0}";
+                case EFormat.Dni: return "{0:N0}";
                 case EFormat.Data: return "{0:yyyy-MM-dd}";
                 case EFormat.DataCzas: return "{0:yyyy-MM-dd HH:mm}";
                 default: return null;   // Tekst — bez formatu
@@ -36,7 +36,7 @@ namespace AnalizyBI.Raporty
 
         public static bool Liczbowy(EFormat f)
         {
-            return f == EFormat.Liczba2 || f == EFormat.Liczba3 || f == EFormat.Procent || f == EFormat.Cal || f == EFormat.Fte;
+            return f == EFormat.Kwota || f == EFormat.Ilosc || f == EFormat.Procent || f == EFormat.Liczba || f == EFormat.Dni;
         }
 
         /// <summary>Wartość komórki w <b>formie wyświetlanej</b> wg kolumny (format raportu + kultura) — spójnie z

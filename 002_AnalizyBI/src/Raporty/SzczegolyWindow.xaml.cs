@@ -33,7 +33,7 @@ namespace AnalizyBI.Raporty
             _tytulPliku = def.Id + " szczegoly";
             textBlockOpis.Text = "Dwuklik na wierszu pokazuje pozycje dokumentu (albo dostawy / spłaty).";
             var ctx = Kontekst(slowniki);
-            Wykonaj(() => Drazenie.Lista(def, par, wynikRaportu, wiersz, ctx, _cts.Token), EDrazenie.Pozycje);
+            Wykonaj(() => Drazenie.Lista(def, par, wynikRaportu, wiersz, ctx, _cts.Token), EDrazenie.Dokumenty);
         }
 
         public SzczegolyWindow(string tytul, Func<KontekstRaportu, CancellationToken, WynikRaportu> zapytanie, SlownikiPodmiotu slowniki, DefinicjaRaportu def)
@@ -80,14 +80,14 @@ namespace AnalizyBI.Raporty
                 // The drill-down target follows the first matching column in this order, so a
                 // table holding both partia_id and dok_id opens delivery movements, not document
                 // items.
-                _dalej = w.Tabela.Columns.Contains("partia_id") ? EDrazenie.RuchyDostawy
-                        : w.Tabela.Columns.Contains("dok_id") ? EDrazenie.Pozycje
-                        : w.Tabela.Columns.Contains("tw_id") ? EDrazenie.DostawyTowaru
+                _dalej = w.Tabela.Columns.Contains("partia_id") ? EDrazenie.Partie
+                        : w.Tabela.Columns.Contains("dok_id") ? EDrazenie.Dokumenty
+                        : w.Tabela.Columns.Contains("tw_id") ? EDrazenie.Dostawy
                         : w.Tabela.Columns.Contains("nzf_id") ? EDrazenie.Splaty
                         : EDrazenie.Brak;
-                textBlockOpis.Text = _dalej == EDrazenie.Pozycje ? "Dwuklik na dokumencie pokazuje jego pozycje."
-                        : _dalej == EDrazenie.RuchyDostawy ? "Dwuklik na dostawie pokazuje każdy ruch z niej: sprzedaż, zwroty, wydania, przesunięcia."
-                        : _dalej == EDrazenie.DostawyTowaru ? "Dwuklik na towarze pokazuje dostawy (partie) z pozostałą ilością."
+                textBlockOpis.Text = _dalej == EDrazenie.Dokumenty ? "Dwuklik na dokumencie pokazuje jego pozycje."
+                        : _dalej == EDrazenie.Partie ? "Dwuklik na dostawie pokazuje każdy ruch z niej: sprzedaż, zwroty, wydania, przesunięcia."
+                        : _dalej == EDrazenie.Dostawy ? "Dwuklik na towarze pokazuje dostawy (partie) z pozostałą ilością."
                         : _dalej == EDrazenie.Splaty ? "Dwuklik na rozrachunku pokazuje historię spłat." : "";
                 // Only drillable tables get the clickable row style, so the cursor hints match
                 // what a double-click does.
@@ -120,7 +120,7 @@ namespace AnalizyBI.Raporty
             SzczegolyWindow okno = null;
             switch (_dalej)
             {
-                case EDrazenie.Pozycje:
+                case EDrazenie.Dokumenty:
                     {
                         // A row with no id, such as a totals or unmatched row, opens nothing.
                         var dd = rv.Row["dok_id"]; if (dd is DBNull) return;
@@ -133,7 +133,7 @@ namespace AnalizyBI.Raporty
                         okno = new SzczegolyWindow("Pozycje dokumentu " + nrd, (c, t) => Drazenie.PozycjeDokumentu(id, c, t), null, _def);
                         break;
                     }
-                case EDrazenie.RuchyDostawy:
+                case EDrazenie.Partie:
                     {
                         var dd = rv.Row["partia_id"]; if (dd is DBNull) return;
                         var id = Convert.ToInt32(dd, CultureInfo.InvariantCulture);
@@ -141,7 +141,7 @@ namespace AnalizyBI.Raporty
                         okno = new SzczegolyWindow("Ruchy dostawy " + opis, (c, t) => Drazenie.RuchyDostawy(id, c, t), null, _def);
                         break;
                     }
-                case EDrazenie.DostawyTowaru:
+                case EDrazenie.Dostawy:
                     {
                         var dd = rv.Row["tw_id"]; if (dd is DBNull) return;
                         var id = Convert.ToInt32(dd, CultureInfo.InvariantCulture);

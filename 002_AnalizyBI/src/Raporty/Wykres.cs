@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using FontAwesome.WPF;
 using LiveChartsCore;
 using LiveChartsCore.Kernel;
 using LiveChartsCore.Measure;
@@ -65,7 +64,7 @@ public static class Wykres
     /// wykresu (między MinSlupkowPoziomych a MaksSlupkow), dla pozostałych MaksSlupkow.
     public static int LimitSlupkow(EWykres rodzaj, double wysokoscWykresu)
     {
-        if (rodzaj != EWykres.Poziomy)
+        if (rodzaj != EWykres.SlupkiPoziome)
             return MaksSlupkow;
         // ActualHeight is 0 before the first layout pass, so a fixed count is used until the
         // resize arrives.
@@ -134,7 +133,7 @@ public static class Wykres
         var progY = punkty.Sum(p => p.X) != 0 && t.Columns.Contains(kolMarza)
             ? punkty.Sum(p => Dbl(t.Rows[p.Wiersz][kolMarza])) / punkty.Sum(p => p.X) * 100
             : punkty.Average(p => p.Y);
-        var fmtX = Siatka.Format(EFormat.Waluta) ?? "{0:N2}";
+        var fmtX = Siatka.Format(EFormat.Kwota) ?? "{0:N2}";
         var fmtY = Siatka.Format(EFormat.Procent) ?? "{0:N2}";
         var c = CultureInfo.CurrentCulture;
 
@@ -186,6 +185,212 @@ public static class Wykres
             XToolTipLabelFormatter = pt => $"{pt.Model!.Nazwa} — obrót {string.Format(c, fmtX, pt.Model.X)}",
             YToolTipLabelFormatter = pt => $"marża {string.Format(c, fmtY, pt.Model!.Y)}"
         };
+    }
+
+    /// <summary>
+    /// Wykres wybranego rodzaju z wyniku raportu: słupki, słupki poziome, linia, kołowy, Pareto
+    /// albo punktowy. Kołowy rysuje się na PieChart, pozostałe na CartesianChart; widoczny jest
+    /// tylko ten, który rysuje. Kolumna porównania (domyślnie „miara_poprz” z porównania okresów)
+    /// daje drugą, jaśniejszą serię słupków lub linii.
+    /// </summary>
+    public static Opis Zbuduj(CartesianChart chart, PieChart pie, WynikRaportu wynik, EWykres rodzaj, string? miaraId,
+        List<int> wiersze, KolumnaWyniku? kolEtykiety, string? kolPorownania = null)
+    {
+        var opis = new Opis();
+        // The height is read before the visibility changes, while the previously shown control
+        // still has it.
+        var limit = LimitSlupkow(rodzaj, WysokoscObszaru(chart, pie));
+        chart.Visibility = rodzaj == EWykres.Kolowy ? Visibility.Collapsed : Visibility.Visible;
+        pie.Visibility = rodzaj == EWykres.Kolowy ? Visibility.Visible : Visibility.Collapsed;
+        chart.Series = Array.Empty<ISeries>();
+        pie.Series = Array.Empty<ISeries>();
+        if (wynik?.Tabela is null || rodzaj == EWykres.Brak)
+            return opis;
+        if (rodzaj == EWykres.Punktowy)
+            return MaPunktowy(wynik) ? Punktowy(chart, wynik, wiersze, kolEtykiety, opis) : opis;
+        var kol = Miara(wynik, miaraId);
+        if (kol is null)
+            return opis;
+        opis.Miara = kol.Nazwa;
+        kolPorownania ??= kol.Nazwa + "_poprz";
+        if (!wynik.Tabela.Columns.Contains(kolPorownania))
+            kolPorownania = null;
+        var fmt = Siatka.Format(kol.Format) ?? "{0:N2}";
+        switch (rodzaj)
+        {
+            case EWykres.Kolowy: return Kolowy(pie, wynik, kol, wiersze, kolEtykiety, fmt, opis);
+            case EWykres.Linia: return Linia(chart, wynik, kol, kolPorownania, wiersze, kolEtykiety, fmt, opis);
+            case EWykres.Pareto: return Pareto(chart, wynik, kol, wiersze, kolEtykiety, limit, fmt, opis);
+            default: return Slupki(chart, wynik, kol, kolPorownania, wiersze, kolEtykiety, limit, rodzaj == EWykres.SlupkiPoziome, fmt, opis);
+        }
+    }
+
+    /// <summary>
+    /// Pozycje wykresu z kolejnych wierszy. Ponad limit ostatnie miejsce zajmuje suma pozostałych
+    /// wierszy („pozostałe”, Wiersz = -1).
+    /// </summary>
+    private static List<Punkt> Pozycje(DataTable t, string kolumna, List<int> wiersze, KolumnaWyniku? kolEtykiety, int limit)
+    {
+        var n = wiersze.Count > limit ? limit - 1 : wiersze.Count;
+        var lista = wiersze.Take(n).Select((i, x) => new Punkt
+        {
+            X = x, Y = Dbl(t.Rows[i][kolumna]), Wiersz = i,
+            Nazwa = Skroc(kolEtykiety is not null ? Convert.ToString(t.Rows[i][kolEtykiety.Nazwa], CultureInfo.CurrentCulture) : "razem")
+        }).ToList();
+        if (n < wiersze.Count)
+            lista.Add(new Punkt { X = n, Y = wiersze.Skip(n).Sum(i => Dbl(t.Rows[i][kolumna])), Nazwa = $"pozostałe ({wiersze.Count - n})", Wiersz = -1 });
+        return lista;
+    }
+
+    private static void Opisz(Opis opis, List<Punkt> pozycje, int wszystkich)
+    {
+        foreach (var p in pozycje)
+            opis.Wiersze.Add(p.Wiersz >= 0 ? p.Wiersz : null);
+        opis.Pokazane = pozycje.Count(p => p.Wiersz >= 0);
+        opis.Pozostale = wszystkich - opis.Pokazane;
+    }
+
+    private static Opis Slupki(CartesianChart chart, WynikRaportu wynik, KolumnaWyniku kol, string? kolPorownania, List<int> wiersze,
+        KolumnaWyniku? kolEtykiety, int limit, bool poziome, string fmt, Opis opis)
+    {
+        var t = wynik.Tabela;
+        var pozycje = Pozycje(t, kol.Nazwa, wiersze, kolEtykiety, limit);
+        Opisz(opis, pozycje, wiersze.Count);
+        var porownanie = kolPorownania is null ? null : Pozycje(t, kolPorownania, wiersze, kolEtykiety, limit);
+        // Horizontal bars are numbered from the bottom, so the order is reversed to put the first
+        // row at the top.
+        if (poziome)
+            foreach (var p in pozycje.Concat(porownanie ?? []))
+                p.X = pozycje.Count - 1 - p.X;
+        var etykiety = new string[pozycje.Count];
+        foreach (var p in pozycje)
+            etykiety[(int)p.X] = p.Nazwa;
+
+        var serie = new List<ISeries>();
+        if (porownanie is not null)
+            serie.Add(Seria(NazwaPorownania(wynik, kolPorownania!), Akcent.WithAlpha(90), porownanie.Where(p => p.Wiersz >= 0), poziome, fmt));
+        serie.Add(Seria(kol.Naglowek, Akcent, pozycje.Where(p => p.Wiersz >= 0), poziome, fmt));
+        if (pozycje.Any(p => p.Wiersz < 0))
+            serie.Add(Seria("pozostałe", Szary, pozycje.Where(p => p.Wiersz < 0), poziome, fmt, true));
+        chart.Series = serie.ToArray();
+
+        var osKategorii = new Axis { Labels = etykiety, TextSize = 11, LabelsRotation = poziome ? 0 : (etykiety.Length > 8 ? 30 : 0) };
+        var osWartosci = new Axis { Name = kol.Naglowek, NameTextSize = 11, Labeler = v => Kompakt(v), TextSize = 11 };
+        chart.XAxes = new[] { poziome ? osWartosci : osKategorii };
+        chart.YAxes = new[] { poziome ? osKategorii : osWartosci };
+        return opis;
+    }
+
+    /// <summary>
+    /// Seria słupków. Seria „osobno” (pozostałe) zajmuje całą szerokość swojego miejsca, zamiast
+    /// dzielić je z pozostałymi seriami.
+    /// </summary>
+    private static ISeries Seria(string nazwa, SKColor kolor, IEnumerable<Punkt> punkty, bool poziome, string fmt, bool osobno = false)
+    {
+        var c = CultureInfo.CurrentCulture;
+        if (poziome)
+            return new RowSeries<Punkt>
+            {
+                Values = punkty.ToList(), Name = nazwa, Fill = new SolidColorPaint(kolor), IgnoresBarPosition = osobno,
+                Mapping = (p, _) => new Coordinate(p.X, p.Y),
+                YToolTipLabelFormatter = pt => pt.Model!.Nazwa,
+                XToolTipLabelFormatter = pt => string.Format(c, fmt, pt.Model!.Y)
+            };
+        return new ColumnSeries<Punkt>
+        {
+            Values = punkty.ToList(), Name = nazwa, Fill = new SolidColorPaint(kolor), IgnoresBarPosition = osobno,
+            Mapping = (p, _) => new Coordinate(p.X, p.Y),
+            XToolTipLabelFormatter = pt => pt.Model!.Nazwa,
+            YToolTipLabelFormatter = pt => string.Format(c, fmt, pt.Model!.Y)
+        };
+    }
+
+    private static string NazwaPorownania(WynikRaportu wynik, string kolPorownania) =>
+        wynik.Kolumna(kolPorownania)?.Naglowek ?? (wynik.OkresPorownania is not null ? "okres porównawczy " + wynik.OkresPorownania : "okres porównawczy");
+
+    private static LineSeries<Punkt> SeriaLinii(string nazwa, SKColor kolor, IEnumerable<Punkt> punkty, string fmt, int skala = 0)
+    {
+        var c = CultureInfo.CurrentCulture;
+        return new LineSeries<Punkt>
+        {
+            Values = punkty.ToList(), Name = nazwa, ScalesYAt = skala,
+            Fill = null, Stroke = new SolidColorPaint(kolor) { StrokeThickness = 2 },
+            GeometrySize = 5, GeometryFill = new SolidColorPaint(kolor), GeometryStroke = null, LineSmoothness = 0,
+            Mapping = (p, _) => new Coordinate(p.X, p.Y),
+            XToolTipLabelFormatter = pt => pt.Model!.Nazwa,
+            YToolTipLabelFormatter = pt => string.Format(c, fmt, pt.Model!.Y)
+        };
+    }
+
+    /// Linia: kolejne wiersze (zwykle wymiar czasu), najwyżej MaksPunktowCzasu punktów.
+    private static Opis Linia(CartesianChart chart, WynikRaportu wynik, KolumnaWyniku kol, string? kolPorownania, List<int> wiersze,
+        KolumnaWyniku? kolEtykiety, string fmt, Opis opis)
+    {
+        var rysowane = wiersze.Take(MaksPunktowCzasu).ToList();
+        var pozycje = Pozycje(wynik.Tabela, kol.Nazwa, rysowane, kolEtykiety, MaksPunktowCzasu);
+        Opisz(opis, pozycje, wiersze.Count);
+        var serie = new List<ISeries>();
+        if (kolPorownania is not null)
+            serie.Add(SeriaLinii(NazwaPorownania(wynik, kolPorownania), Szary, Pozycje(wynik.Tabela, kolPorownania, rysowane, kolEtykiety, MaksPunktowCzasu), fmt));
+        serie.Add(SeriaLinii(kol.Naglowek, Akcent2, pozycje, fmt));
+        chart.Series = serie.ToArray();
+        chart.XAxes = new[] { new Axis { Labels = pozycje.Select(p => p.Nazwa).ToArray(), TextSize = 11, LabelsRotation = pozycje.Count > 12 ? 30 : 0 } };
+        chart.YAxes = new[] { new Axis { Name = kol.Naglowek, NameTextSize = 11, Labeler = v => Kompakt(v), TextSize = 11 } };
+        return opis;
+    }
+
+    /// <summary>
+    /// Kołowy: udziały dodatnich wartości miary, po jednym sektorze na wiersz w kolorach palety;
+    /// wiersze ponad paletę tworzą szary sektor „pozostałe”.
+    /// </summary>
+    private static Opis Kolowy(PieChart pie, WynikRaportu wynik, KolumnaWyniku kol, List<int> wiersze, KolumnaWyniku? kolEtykiety, string fmt, Opis opis)
+    {
+        var c = CultureInfo.CurrentCulture;
+        // A share of a negative or zero value has no sector, so such rows are left out.
+        var dodatnie = wiersze.Where(i => Dbl(wynik.Tabela.Rows[i][kol.Nazwa]) > 0).ToList();
+        var pozycje = Pozycje(wynik.Tabela, kol.Nazwa, dodatnie, kolEtykiety, PaletaKolowego.Length);
+        Opisz(opis, pozycje, wiersze.Count);
+        var suma = pozycje.Sum(p => p.Y);
+        pie.Series = pozycje.Select((p, i) => (ISeries)new PieSeries<double>
+        {
+            Values = new[] { p.Y }, Name = p.Nazwa,
+            Fill = new SolidColorPaint(p.Wiersz < 0 ? Szary : PaletaKolowego[i % PaletaKolowego.Length]),
+            ToolTipLabelFormatter = pt => string.Format(c, fmt, pt.Model) + (suma > 0 ? $" ({pt.Model / suma * 100:N1} %)" : "")
+        }).ToArray();
+        return opis;
+    }
+
+    /// <summary>
+    /// Pareto: słupki miary malejąco i linia skumulowanego udziału (prawa oś, 0–100 %) liczona
+    /// od sumy dodatnich wartości wszystkich wierszy.
+    /// </summary>
+    private static Opis Pareto(CartesianChart chart, WynikRaportu wynik, KolumnaWyniku kol, List<int> wiersze,
+        KolumnaWyniku? kolEtykiety, int limit, string fmt, Opis opis)
+    {
+        var t = wynik.Tabela;
+        var malejaco = wiersze.OrderByDescending(i => Dbl(t.Rows[i][kol.Nazwa])).ToList();
+        var pozycje = Pozycje(t, kol.Nazwa, malejaco, kolEtykiety, limit);
+        Opisz(opis, pozycje, wiersze.Count);
+        var suma = malejaco.Sum(i => Math.Max(0, Dbl(t.Rows[i][kol.Nazwa])));
+        double narastajaco = 0;
+        var udzialy = pozycje.Select(p =>
+        {
+            narastajaco += Math.Max(0, p.Y);
+            return new Punkt { X = p.X, Y = suma > 0 ? Math.Min(100, narastajaco / suma * 100) : 0, Nazwa = p.Nazwa, Wiersz = p.Wiersz };
+        }).ToList();
+
+        var serie = new List<ISeries> { Seria(kol.Naglowek, Akcent, pozycje.Where(p => p.Wiersz >= 0), false, fmt) };
+        if (pozycje.Any(p => p.Wiersz < 0))
+            serie.Add(Seria("pozostałe", Szary, pozycje.Where(p => p.Wiersz < 0), false, fmt, true));
+        serie.Add(SeriaLinii("udział skumulowany %", Akcent2, udzialy, "{0:N1} %", 1));
+        chart.Series = serie.ToArray();
+        chart.XAxes = new[] { new Axis { Labels = pozycje.Select(p => p.Nazwa).ToArray(), TextSize = 11, LabelsRotation = pozycje.Count > 8 ? 30 : 0 } };
+        chart.YAxes = new[]
+        {
+            new Axis { Name = kol.Naglowek, NameTextSize = 11, Labeler = v => Kompakt(v), TextSize = 11 },
+            new Axis { Name = "Udział skumulowany %", NameTextSize = 11, Position = AxisPosition.End, MinLimit = 0, MaxLimit = 100, Labeler = v => v.ToString("0", CultureInfo.CurrentCulture) + " %", TextSize = 11 }
+        };
+        return opis;
     }
 
     /// Zwięzły zapis liczby: mld, mln, tys., a poniżej pełna wartość.
