@@ -483,6 +483,9 @@ create table modeldanychcontainer.rozchody (
     asortyment_id       integer,
     ilosc               numeric(19,4)
 );
+-- Tabele, których używają Zrodla (nazwy wybrane przy Zrodla; ich kolumny w tabelach wyżej: dokumenty.dokumentkorygowanyid,
+-- dokumenty.transakcjahandlowaid, pozycjedokumentu.jednostkamiaryid, asortymenty.rodzajasortymentu_id i jednostkamiary_id,
+-- daneasortymentudlapodmiotow.asortyment_id i waluta_id, pozycjeharmonogramowrozrachunkow.kwota, przychody.pozycjadokumentu_id)
 create table modeldanychcontainer.jednostkimiar (
     id     integer primary key,
     symbol varchar(255)
