@@ -188,12 +188,12 @@ public static class Pulpit
     static WynikKafla WzBezFaktury(KontekstRaportu ctx, CancellationToken ct)
     {
         var sw = System.Diagnostics.Stopwatch.StartNew();
-        var p = Par(null, EPorownanie.Brak);
+        var p = Par(Ostatnie365(ctx.Dzis), EPorownanie.Brak);
         p.Miary = ["dokumenty", "wartosc", "najstarszy"];
         var r = Raport("MAG-02", p, ctx, ct);
         return new WynikKafla
         {
-            RaportId = "MAG-02", Parametry = Par(null, EPorownanie.Brak), CzasMs = sw.ElapsedMilliseconds, Podpis = "stan na dziś",
+            RaportId = "MAG-02", Parametry = Par(Ostatnie365(ctx.Dzis), EPorownanie.Brak), CzasMs = sw.ElapsedMilliseconds, Podpis = "stan na dziś",
             Wskazniki =
             {
                 Z(r, "dokumenty", "WZ bez faktury", null, false),
@@ -583,14 +583,14 @@ public static class Pulpit
             });
         }
 
-        var wzr = Par(null, EPorownanie.Brak);
+        var wzr = Par(Ostatnie365(dzis), EPorownanie.Brak);
         wzr.Miary = ["dokumenty", "wartosc", "najstarszy"];
         var wz = Raport("MAG-02", wzr, ctx, ct);
         var dok = Wart(wz.Tabela, "dokumenty");
         if (dok > 0)
             wyn.Alerty.Add(new Alert
             {
-                Poziom = 1, RaportId = "MAG-02", Parametry = Par(null, EPorownanie.Brak), Liczba = dok, Kwota = Wart(wz.Tabela, "wartosc"),
+                Poziom = 1, RaportId = "MAG-02", Parametry = Par(Ostatnie365(dzis), EPorownanie.Brak), Liczba = dok, Kwota = Wart(wz.Tabela, "wartosc"),
                 Tekst = $"{Licz(dok, "WZ bez faktury", "WZ bez faktury", "WZ bez faktury")} na {Kw(Wart(wz.Tabela, "wartosc"))} netto (najstarsze {Wart(wz.Tabela, "najstarszy")} dni)",
             });
 

@@ -321,7 +321,7 @@ public static class Zrodla
         "  LEFT JOIN ModelDanychContainer.KursyWalutyDokumentu kwp ON kwp.Id = dp.Dokument_KursWalutyDokumentu_Id\n" +
         "  WHERE pr.Partia_Id = " + partia + "\n" +
         "UNION ALL\n" +
-        "SELECT dw.DataWprowadzenia, CASE WHEN ps.Id IS NOT NULL THEN 1 WHEN dw.KlasaDokumentu = 'DokumentWZ' THEN 2 WHEN dw.KlasaDokumentu = 'DokumentRW' THEN 3\n" +
+        "SELECT COALESCE(dsp.DataWprowadzenia, dw.DataWprowadzenia), CASE WHEN ps.Id IS NOT NULL THEN 1 WHEN dw.KlasaDokumentu = 'DokumentWZ' THEN 2 WHEN dw.KlasaDokumentu = 'DokumentRW' THEN 3\n" +
         "            WHEN dw.KlasaDokumentu = 'DokumentMMW' THEN 6 ELSE 4 END,\n" +
         "       COALESCE(dsp.NumerWewnetrzny_PelnaSygnatura, dw.NumerWewnetrzny_PelnaSygnatura), COALESCE(dsp.PodmiotId, dw.PodmiotId), pr.Magazyn_Id, ro.Ilosc, pr.Id,\n" +
         "       ROUND(ps.Wartosc_NettoPoRabacie * ro.Ilosc / NULLIF(ps.IloscWJednostceBazowej, 0) * " + SqlWspolne.Kurs.Replace("kw.", "kww.") + ", 2), COALESCE(dsp.Id, dw.Id)\n" +
@@ -724,7 +724,7 @@ public static class Zrodla
 
     /// <summary>
     /// Jedna partia (dostawa × asortyment) z dokumentem przyjęcia d (PZ/PW), fakturą fz, ilością przyjętą (a),
-    /// rozchodem w oknie {p:rozchod_od}–{p:rozchod_do} (s, y) i stanem dziś (stn) — DST-01, DST-03, DST-04, ZWR-04.
+    /// rozchodem w oknie {p:rozchod_od}–{p:rozchod_do} (s, y; zwrot liczony wg daty sprzedaży, którą koryguje) i stanem dziś (stn) — DST-01, DST-03, DST-04, ZWR-04.
     /// </summary>
     public static readonly ZrodloDanych DostawyRozchod = new ZrodloDanych("dostawy_rozchod",
             "FROM ModelDanychContainer.Partie pa\n" +
@@ -743,7 +743,9 @@ public static class Zrodla
             "                    SUM(CASE WHEN rp.rodzaj = 4 THEN rp.il ELSE 0 END) AS inne, SUM(CASE WHEN rp.rodzaj IN (1, 5) THEN rp.netto ELSE 0 END) AS sprzedaz_netto,\n" +
             "                    MAX(CASE WHEN rp.rodzaj IN (1, 2, 3, 4) THEN rp.data END) AS ostatni_rozchod\n" +
             "             FROM (" + RuchyPartii("pa.Id") + ") rp\n" +
-            "             WHERE rp.data >= {p:rozchod_od} AND rp.data < DATEADD(day, 1, {p:rozchod_do})) s\n" +
+            "             LEFT JOIN ModelDanychContainer.Dokumenty dzw ON rp.rodzaj = 5 AND dzw.Id = rp.dok_id\n" +
+            "             LEFT JOIN ModelDanychContainer.Dokumenty dzs ON dzs.Id = dzw.DokumentKorygowanyId\n" +
+            "             WHERE ISNULL(dzs.DataWprowadzenia, rp.data) >= {p:rozchod_od} AND ISNULL(dzs.DataWprowadzenia, rp.data) < DATEADD(day, 1, {p:rozchod_do})) s\n" +
             "CROSS APPLY (SELECT ISNULL(s.sprzedano, 0) + CASE WHEN {p:wszystkie_wydania} = 1 THEN ISNULL(s.wz, 0) + ISNULL(s.rw, 0) + ISNULL(s.inne, 0) ELSE 0 END\n" +
             "                    - CASE WHEN {p:odejmij_zwroty} = 1 THEN ISNULL(s.zwroty, 0) ELSE 0 END AS rozchod) y\n" +
             "OUTER APPLY (SELECT SUM(pr.Ilosc - ISNULL((SELECT SUM(ro.Ilosc) FROM ModelDanychContainer.Rozchody ro\n" +

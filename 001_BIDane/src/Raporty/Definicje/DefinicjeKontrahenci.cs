@@ -637,10 +637,10 @@ public static class DefinicjeKontrahenci
             // The key must be a whole number, so a customer with no id is skipped.
             if (!int.TryParse(klient.Key, NumberStyles.Integer, CultureInfo.InvariantCulture, out int khId)) continue;
             var rytm = RytmKlienta.Policz(klient.ToList(), ctx.Dzis, minZakupow);
-            // A customer who is in rhythm is still counted in the tile before being hidden. No,
-            // not here: licz is only incremented for rows that get added. Active customers are
-            // only counted when the switch is off.
-            if (rytm == null || tylkoZagrozeni && rytm.Status == 0) continue;
+            // A customer who is in rhythm is still counted in the tile before being hidden.
+            if (rytm == null) continue;
+            licz[rytm.Status]++;
+            if (tylkoZagrozeni && rytm.Status == 0) continue;
             // The contact details are the same on every row of the customer, so the first row is
             // enough.
             var first = klient.First();
@@ -666,7 +666,6 @@ public static class DefinicjeKontrahenci
             // Customers with no item list get an empty text rather than DBNull.
             row["ostatnio"] = ostatnio.TryGetValue(khId, out var ostatnioStr) ? ostatnioStr : "";
             t.Rows.Add(row);
-            licz[rytm.Status]++;
         }
         // Najcenniejsi na górze.
         var tab = t.Clone();
