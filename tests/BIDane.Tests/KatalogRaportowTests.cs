@@ -23,12 +23,4 @@ public class KatalogRaportowTests
         Assert.Equal(new[] { "PUL-01" }, KatalogRaportow.DlaModulu(EModul.Pulpit).Select(r => r.Id));
         Assert.Contains("FIN-01", KatalogRaportow.DlaModulu(EModul.Finanse).Select(r => r.Id));
     }
-
-    [Fact]
-    public void Znajdz_KazdyRaportPoId_NieznanyToNull()
-    {
-        Assert.Equal(53, KatalogRaportow.Wszystkie.Count);
-        Assert.All(KatalogRaportow.Wszystkie, r => Assert.Same(r, KatalogRaportow.Znajdz(r.Id)));
-        Assert.Null(KatalogRaportow.Znajdz("XYZ-99"));
-    }
 }

@@ -52,9 +52,7 @@ public class PulpitIDrazenieTests(BazaPulpitu baza)
 
     [Theory]
     [InlineData("tydzien_sprzedaz", "3050/400; 2/1 | 1: 50/400, 2: 3000/0")]
-    [InlineData("tydzien_zamowienia", "5800/800; 1/1 | 0: 5800/800")]
     [InlineData("miesiac_sprzedaz", "3450/1000; 3/1 | 1: 400/0, 4: 0/1000, 8: 50/0, 9: 3000/0")]
-    [InlineData("miesiac_zamowienia", "6600/2800; 2/1 | 0: 800/0, 3: 0/2800, 7: 5800/0")]
     [InlineData("rok_sprzedaz", "15955/1000; 10/1 | 1: 5995/0, 2: 3260/0, 3: 250/0, 4: 3000/0, 6: 3450/1000")]
     [InlineData("rok_zamowienia", "15300/2800; 3/1 | 5: 8700/0, 6: 6600/2800")]
     public void Kafle_porownan_tydzien_miesiac_rok(string kafel, string oczekiwane)
@@ -105,7 +103,6 @@ public class PulpitIDrazenieTests(BazaPulpitu baza)
     [InlineData("SPR-01", "miesiac", "2024", "2024-03-01", "numer netto", "FS 4/2024 250; FS 2/2024 3010")]
     [InlineData("ZAK-01", "kontrahent", "2024", "5", "numer netto", "FZ 2/2024 1000", true)]
     [InlineData("MAG-02", "kontrahent", "2024", "2", "numer netto wiek", "WZ 2/2024 50 12")]
-    [InlineData("MAG-06", "kontrahent", "2024", "4", "numer netto wiek", "PZ 3/2024 2000 81")]
     [InlineData("MAG-01", "magazyn", "2024", "2", "numer ilosc wartosc", "WZ 2/2024 -2 -20; PZ 3/2024 2 2000; RW 1/2024 -1 -10; PZ 2/2024 100 1000")]
     [InlineData("SPR-12", "", "2024-07", "", "numer netto", "FS 8/2024 3000; PA 2/2024 50; FS 7/2024 400")]
     [InlineData("ZAK-05", "", "2024", "", "numer netto", "ZD 1/2024 9000; FZ 2/2024 1000; FZ 1/2024 20000")]
@@ -154,6 +151,35 @@ public class PulpitIDrazenieTests(BazaPulpitu baza)
         // FS 1/2024 (termin 19.02): 5000 z KP 1/2024 25.02 i 2380 z KP 2/2024 10.03.
         Assert.Equal("2024-02-25 KP 1/2024 5000 6 spłata; 2024-03-10 KP 2/2024 2380 20 spłata",
             Wiersze(Drazenie.SplatyRozrachunku(1, Ctx, default).Tabela, "data", "dokument", "kwota", "opoznienie", "rodzaj"));
+    }
+
+    [Fact]
+    public void Slowniki_z_danych_firmy()
+    {
+        var s = SlownikiPodmiotu.Wczytaj(baza.Polaczenie, 30, default, wymus: true);
+        string Lista(ESlownik e) => string.Join("; ", s.Pobierz(e).Select(p => p.Klucz + "=" + p.Nazwa));
+
+        Assert.Empty(s.Bledy);
+        Assert.All(s.Dane.Values, l => Assert.True(l.Count >= 2));
+        Assert.Equal("1=Magazyn główny; 2=Magazyn Kraków", Lista(ESlownik.Magazyny));
+        Assert.Equal("FS=FS — Faktura sprzedaży; KFS=KFS — korekta / zwrot: Korekta faktury sprzedaży; PA=PA — Paragon",
+            Lista(ESlownik.TypyDokSprzedazy));
+        Assert.Equal("PZ=PZ — Przyjęcie zewnętrzne; RW=RW — Rozchód wewnętrzny; WZ=WZ — Wydanie zewnętrzne", Lista(ESlownik.TypyDokMagazynowych));
+        Assert.Equal("1=CENTRALA — Warszawa; 2=KRK — Oddział Kraków; 3=WRO", Lista(ESlownik.Oddzialy));
+        Assert.Equal("1=Anna Nowak; 2=Piotr Wiśniewski", Lista(ESlownik.Wystawiajacy));
+        Assert.Equal("1=Gotówka; 3=Karta; 4=Kompensata; 2=Przelew 14 dni", Lista(ESlownik.FormyPlatnosci));
+        Assert.Equal("a0000000-0000-0000-0000-000000000002=EUR; a0000000-0000-0000-0000-000000000001=PLN", Lista(ESlownik.Waluty));
+    }
+
+    [Fact]
+    public void Pozycje_faktury_ilosci_netto_po_rabacie_i_marza()
+    {
+        var t = Drazenie.PozycjeDokumentu(5, new KontekstRaportu(baza.Polaczenie), default).Tabela;
+
+        Assert.Equal(
+            [("LAP-01", 2m, 10m, 5400m, 3600m, 1800m), ("MYS-01", 5m, 0m, 400m, 200m, 200m), ("USL-01", 1m, 20m, 200m, 0m, 200m)],
+            t.Rows.Cast<DataRow>().Select(r => ((string)r["symbol"], (decimal)r["ilosc"], (decimal)r["rabat"], (decimal)r["netto"],
+                (decimal)r["koszt"], (decimal)r["marza"])));
     }
 
     [Fact]

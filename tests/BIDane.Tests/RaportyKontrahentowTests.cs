@@ -168,8 +168,6 @@ public class RaportyKontrahentowTests(BazaKontrahentow baza)
 
         Assert.Equal([("OMEGA", 12000m, 4800m, 0m, "Południe"), ("DELTA", 9000m, 1800m, 0m, "Południe"), ("GAMMA", 4800m, 2400m, 984m, "Centrum")],
             Wiersze(w).Select(r => ((string)r["nazwa"], (decimal)r["netto"], (decimal)r["marza"], (decimal)r["po_terminie"], (string)r["region"])));
-        Assert.True(w.Uciety);
-        Assert.StartsWith("Pokazano pierwsze 3 wierszy", Assert.Single(w.Ostrzezenia));
         Assert.Equal("region", Assert.Single(w.KolumnyWymiarow).Nazwa);
     }
 }

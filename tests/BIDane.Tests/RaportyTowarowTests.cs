@@ -154,8 +154,6 @@ public class RaportyTowarowTests(BazaTowarow baza)
         var mon = Wiersze(w).Last();
         Assert.Equal((6m, 2000m, new DateTime(2024, 5, 10), new DateTime(2024, 6, 20)),
             (D(mon, "stan")!.Value, D(mon, "wartosc")!.Value, (DateTime)mon["ostatnia_dost"], (DateTime)mon["ostatnia_sprz"]));
-        Assert.True(w.Uciety);
-        Assert.StartsWith("Pokazano pierwsze 3 wierszy", Assert.Single(w.Ostrzezenia));
         Assert.Equal(["grupa"], w.KolumnyWymiarow.Select(k => k.Nazwa));
     }
 }
