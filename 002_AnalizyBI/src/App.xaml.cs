@@ -90,6 +90,8 @@ namespace AnalizyBI
                 textBlockWersja = { Text = "Wersja: " + UstawieniaGlobalne.Wersja }
             };
             loadingMainWindow.Show();
+            // Paints the splash before the constructor below keeps this thread busy.
+            loadingMainWindow.Refresh();
             MainWindow m = new MainWindow();
 
             loadingMainWindow.Close();

@@ -29,6 +29,9 @@ namespace AnalizyBI
 
         private readonly Ustawienia.Ustawienia _ustawienia = new Ustawienia.Ustawienia();
 
+        /// <summary>Pokazywane zamiast wyników, dopóki w profilu nie ustawiono połączenia z bazą.</summary>
+        public const string TekstBezPolaczenia = UstawieniaGlobalne.StatusNiepolaczony + " — ustaw połączenie z bazą w Ustawieniach.";
+
         /// <summary>
         /// Runs behind the splash: the licence check and the connection settings are in place before
         /// the window is shown; the company's dictionaries load in the background.
@@ -49,6 +52,13 @@ namespace AnalizyBI
         /// <summary>Pokazuje pulpit (raport modułu Pulpit) albo ekran raportu.</summary>
         public void OtworzRaport(DefinicjaRaportu def, ParametryRaportu? par = null)
         {
+            // A report opened from outside the menu (a dashboard tile or alert, the search) leaves the
+            // menu, so that choosing the dashboard or a report there fires again.
+            if (def.Modul != EModul.Pulpit && (listaRaportow.SelectedItem as MiejsceRaportu)?.Raport != def)
+            {
+                listaRaportow.SelectedItem = null;
+                if (listaModulow.SelectedItem is ListBoxItem { Tag: EModul.Pulpit }) listaModulow.SelectedItem = null;
+            }
             obszar.Content = def.Modul == EModul.Pulpit ? new PulpitView() : new RaportView(def, par);
         }
 
@@ -71,7 +81,7 @@ namespace AnalizyBI
             PodmiotAktywny = null;
             if (!p.MSSQL_SkonfigurowanoPolaczenie)
             {
-                Status(UstawieniaGlobalne.StatusNiepolaczony + " — ustaw połączenie z bazą w Ustawieniach.", UstawieniaGlobalne.KolorOstrzezenie);
+                Status(TekstBezPolaczenia, UstawieniaGlobalne.KolorOstrzezenie);
                 return;
             }
             Status("Łączenie z " + dane.Opis() + "…", SystemColors.ControlTextBrush);
@@ -111,7 +121,10 @@ namespace AnalizyBI
         {
             if (listaModulow.SelectedItem is not ListBoxItem pozycja) return;
             var modul = (EModul)pozycja.Tag;
-            var widok = new ListCollectionView(KatalogRaportow.MiejscaModulu(modul).ToList());
+            // The module's favourite reports come first, in a section of their own.
+            var ulubione = KatalogRaportow.DlaModulu(modul).Where(r => UIManager.Ustawienia.Aktywny.Raporty_Ulubione.Contains(r.Id))
+                .Select(r => new MiejsceRaportu { Raport = r, Modul = modul, Sekcja = "Ulubione" });
+            var widok = new ListCollectionView(ulubione.Concat(KatalogRaportow.MiejscaModulu(modul)).ToList());
             widok.GroupDescriptions.Add(new PropertyGroupDescription(nameof(MiejsceRaportu.Sekcja)));
             listaRaportow.ItemsSource = widok;
             // The Pulpit module has one screen, the dashboard, so choosing it opens it.

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using AnalizyBI.Klasy;
@@ -48,12 +49,18 @@ namespace AnalizyBI.Ekrany
             try { _cts?.Cancel(); } catch { }
             var cts = _cts = new CancellationTokenSource();
             panelKafle.Children.Clear();
+            buttonPokazUkryte.Visibility = Profil.Pulpit_KafleUkryte.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+            // With no connection set no tile sends its query; the dashboard says so instead.
+            if (!Profil.MSSQL_SkonfigurowanoPolaczenie)
+            {
+                panelKafle.Children.Add(new TextBlock { Text = MainWindow.TekstBezPolaczenia, Foreground = UstawieniaGlobalne.KolorOstrzezenie, TextWrapping = TextWrapping.Wrap });
+                return;
+            }
             var kolejnosc = Profil.Pulpit_Kafle;
             // Tiles named in Pulpit_Kafle come first in that order, the rest keep the library's order.
             foreach (var k in BI.Dane.Raporty.Pulpit.Kafle.Where(x => !Profil.Pulpit_KafleUkryte.Contains(x.Id))
                          .OrderBy(x => kolejnosc.IndexOf(x.Id) is var i && i >= 0 ? i : int.MaxValue))
                 DodajKafel(k, cts.Token);
-            buttonPokazUkryte.Visibility = Profil.Pulpit_KafleUkryte.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
         }
 
         /// <summary>Kafel: tytuł, przyciski, treść po policzeniu w tle (KafelPulpitu.Licz) i podpis.</summary>
@@ -86,6 +93,8 @@ namespace AnalizyBI.Ekrany
                 Child = uklad, Width = k.Kolumny * SzerokoscKolumny - 10, Margin = new Thickness(0, 0, 10, 10), Padding = new Thickness(10),
                 Background = Brushes.White, BorderBrush = Brushes.LightGray, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(3),
             };
+            // A tile is never wider than the panel, so a four-column tile fits a narrower window.
+            kafel.SetBinding(MaxWidthProperty, new Binding(nameof(ActualWidth)) { Source = panelKafle });
             ukryj.Click += (_, _) => Ukryj(k, kafel);
             panelKafle.Children.Add(kafel);
 
@@ -170,8 +179,8 @@ namespace AnalizyBI.Ekrany
         }
 
         /// <summary>
-        /// Wykres kafla z tego samego WynikRaportu (Wykres.Zbuduj): pierwsza sumowana miara
-        /// i druga jako seria porównawcza, z legendą.
+        /// Wykres kafla z tego samego WynikRaportu (Wykres.Zbuduj): pierwsza sumowana miara,
+        /// druga jako seria porównawcza i marża % (gdy jest) jako linia na własnej osi, z legendą.
         /// </summary>
         private static FrameworkElement WykresKafla(WynikRaportu w, EWykres rodzaj)
         {
@@ -183,7 +192,7 @@ namespace AnalizyBI.Ekrany
             var legenda = new WrapPanel();
             var miary = w.Kolumny.Where(x => !x.Wymiar && !x.Ukryta && x.Sumowanie == ESumowanie.Suma).ToList();
             Wykres.Zbuduj(chart, pie, w, rodzaj, miary.FirstOrDefault()?.Nazwa, Enumerable.Range(0, w.Tabela.Rows.Count).ToList(),
-                w.KolumnyWymiarow.FirstOrDefault(), miary.Skip(1).FirstOrDefault()?.Nazwa);
+                w.KolumnyWymiarow.FirstOrDefault(), miary.Skip(1).FirstOrDefault()?.Nazwa, DefinicjaRaportu.MiaraMarzyProc);
             Legenda.Zbuduj(legenda, chart.Series);
             var sp = new StackPanel();
             sp.Children.Add(obszar);

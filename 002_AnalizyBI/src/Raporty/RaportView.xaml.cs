@@ -97,6 +97,12 @@ namespace AnalizyBI.Raporty
             comboPorownanie.Items.Add(new ComboBoxItem { Content = "poprzedni okres", Tag = EPorownanie.PoprzedniOkres });
             comboPorownanie.Items.Add(new ComboBoxItem { Content = "rok wcześniej", Tag = EPorownanie.RokWczesniej });
 
+            // The engine adds the period dimension only to an aggregate whose source groups by its date.
+            panelPrzestawna.Visibility = !Rejestr && _def.Specjalny == null && _def.MaOkres && !_def.Zrodlo.OkresTylkoWPodzapytaniu ? Visibility.Visible : Visibility.Collapsed;
+            foreach (var (g, nazwa) in new[] { (EGranulacja.Brak, "nie"), (EGranulacja.Dzien, "dni"), (EGranulacja.Tydzien, "tygodnie"), (EGranulacja.Miesiac, "miesiące"), (EGranulacja.Kwartal, "kwartały"), (EGranulacja.Rok, "lata") })
+                comboPrzestawna.Items.Add(new ComboBoxItem { Content = nazwa, Tag = g });
+            checkZKorektami.Visibility = string.IsNullOrEmpty(_def.Zrodlo?.SqlBezKorekt) ? Visibility.Collapsed : Visibility.Visible;
+
             // A register groups by its groupable columns, other reports by the definition's dimensions.
             var wymiary = Rejestr
                 ? _def.KolumnyRejestru.Where(k => k.Grupowalna).Select(k => (k.Id, k.Nazwa, k.Opis)).ToList()
@@ -178,6 +184,8 @@ namespace AnalizyBI.Raporty
             dataDo.SelectedDate = o.DoWlacznie;
             Wybierz(comboTypDaty, p.TypDaty);
             Wybierz(comboPorownanie, p.Porownanie);
+            Wybierz(comboPrzestawna, p.Przestawna);
+            checkZKorektami.IsChecked = p.ZKorektami;
             var wymiary = p.Wymiary ?? _def.DomyslneWymiary ?? new List<string>();
             for (int i = 0; i < _wymiary.Length; i++)
                 Wybierz(_wymiary[i], i < wymiary.Count ? wymiary[i] : null);
@@ -214,14 +222,16 @@ namespace AnalizyBI.Raporty
         /// <summary>Parametry z pól panelu; limit wierszy rejestru z profilu.</summary>
         private ParametryRaportu ZbierzParametry()
         {
-            // Values the panel has no field for (parameter-only filters, pivot, corrections) come
-            // from the parameters the view was opened or last set with.
+            // Values the panel has no field for (value and range filters) come from the parameters
+            // the view was opened or last set with.
             var p = _bazowe.Klon();
             p.Preset = (EPresetOkresu)((ComboBoxItem)comboOkres.SelectedItem).Tag;
             p.OkresOd = dataOd.SelectedDate ?? DateTime.Today;
             p.OkresDo = dataDo.SelectedDate ?? DateTime.Today;
             p.TypDaty = (ETypDaty)((ComboBoxItem)comboTypDaty.SelectedItem).Tag;
             p.Porownanie = (EPorownanie)((ComboBoxItem)comboPorownanie.SelectedItem).Tag;
+            p.Przestawna = (EGranulacja)((ComboBoxItem)comboPrzestawna.SelectedItem).Tag;
+            p.ZKorektami = checkZKorektami.IsChecked == true;
             p.Wymiary = _wymiary.Select(c => ((ComboBoxItem)c.SelectedItem).Tag as string).Where(x => x != null).Distinct().ToList();
             p.Miary = panelMiaryLista.Children.Cast<CheckBox>().Where(c => c.IsChecked == true).Select(c => (string)c.Tag).ToList();
             p.Wykres = (((ComboBoxItem)comboRodzajWykresu.SelectedItem)?.Tag ?? _def.DomyslnyWykres).ToString();
@@ -272,6 +282,14 @@ namespace AnalizyBI.Raporty
         /// </summary>
         private async void WczytajSlowniki()
         {
+            // With no connection set no query is sent; the lists and the result area say so instead.
+            if (!Profil.MSSQL_SkonfigurowanoPolaczenie)
+            {
+                foreach (var fw in _filtry.Values.OfType<FiltrWieloWyboru>().Where(x => x.Laduje))
+                    fw.PokazBlad(MainWindow.TekstBezPolaczenia);
+                PokazBezPolaczenia();
+                return;
+            }
             var slownikowe = _def.Filtry.Where(f => _filtry.ContainsKey(f.Id) && f.Typ == ETypFiltru.WieleZeSlownika && f.Pozycje == null && f.SqlPozycji == null).ToList();
             if (slownikowe.Count > 0)
             {
@@ -308,7 +326,7 @@ namespace AnalizyBI.Raporty
         {
             var listy = _def.Filtry.Where(f => _filtry.ContainsKey(f.Id) && f.SqlPozycji != null
                 && (zmieniony == null || (f.FiltryZawezajace ?? Array.Empty<string>()).Contains(zmieniony))).ToList();
-            if (listy.Count == 0) return;
+            if (listy.Count == 0 || !Profil.MSSQL_SkonfigurowanoPolaczenie) return;
             _ctsListy?.Cancel();
             var cts = _ctsListy = new CancellationTokenSource();
             var par = ZbierzParametry();
@@ -359,6 +377,11 @@ namespace AnalizyBI.Raporty
                 MessageBox.Show(Window.GetWindow(this), "Początek okresu jest późniejszy niż jego koniec.", _def.Nazwa, MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
+            if (!Profil.MSSQL_SkonfigurowanoPolaczenie)
+            {
+                PokazBezPolaczenia();
+                return;
+            }
             try { _cts?.Cancel(); } catch { }
             var cts = _cts = new CancellationTokenSource();
             var limit = Profil.Raporty_LimitCzasuSek;
@@ -401,6 +424,12 @@ namespace AnalizyBI.Raporty
                     buttonAnuluj.Visibility = Visibility.Collapsed;
                 }
             }
+        }
+
+        private void PokazBezPolaczenia()
+        {
+            textBlockBlad.Text = MainWindow.TekstBezPolaczenia;
+            borderBlad.Visibility = Visibility.Visible;
         }
 
         private void Pokaz(WynikRaportu w)

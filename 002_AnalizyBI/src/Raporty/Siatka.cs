@@ -55,7 +55,7 @@ namespace AnalizyBI.Raporty
         public static string Sformatuj(decimal? v, EFormat f)
         {
             // A missing sum shows as a dash, not as an empty cell, so it cannot be read as zero.
-            return v.HasValue ? Sformatuj(v.Value, f) : "—";
+            return v.HasValue ? Sformatuj((object)v.Value, f) : "—";
         }
 
         /// <summary>Buduje kolumny wg listy z raportu (ukryte pomija; opisy → ⓘ z podpowiedzią).</summary>

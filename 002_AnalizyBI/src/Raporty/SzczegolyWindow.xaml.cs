@@ -78,12 +78,12 @@ namespace AnalizyBI.Raporty
                 textBlockSumy.Text = w.Tabela.Rows.Count == 0 ? "" : "Razem:  " + Siatka.TekstSum(w.Tabela, w.Kolumny, w.Tabela.Rows.Cast<DataRow>(), 8);
                 textBlockStatus.Text = w.Tabela.Rows.Count.ToString("N0", CultureInfo.CurrentCulture) + " wierszy · " + (sw.ElapsedMilliseconds / 1000.0).ToString("0.0", CultureInfo.CurrentCulture) + " s" + (w.Ostrzezenia.Count > 0 ? "\n" + string.Join("\n", w.Ostrzezenia.Select(o => "⚠ " + o)) : "");
                 // The drill-down target follows the first matching column in this order, so a
-                // table holding both partia_id and dok_id opens delivery movements, not document
-                // items.
+                // table holding both partia_id and dok_id opens delivery movements, and one holding
+                // nzf_id and dok_id (instalments) opens the payment history, not document items.
                 _dalej = w.Tabela.Columns.Contains("partia_id") ? EDrazenie.Partie
+                        : w.Tabela.Columns.Contains("nzf_id") ? EDrazenie.Splaty
                         : w.Tabela.Columns.Contains("dok_id") ? EDrazenie.Dokumenty
                         : w.Tabela.Columns.Contains("tw_id") ? EDrazenie.Dostawy
-                        : w.Tabela.Columns.Contains("nzf_id") ? EDrazenie.Splaty
                         : EDrazenie.Brak;
                 textBlockOpis.Text = _dalej == EDrazenie.Dokumenty ? "Dwuklik na dokumencie pokazuje jego pozycje."
                         : _dalej == EDrazenie.Partie ? "Dwuklik na dostawie pokazuje każdy ruch z niej: sprzedaż, zwroty, wydania, przesunięcia."

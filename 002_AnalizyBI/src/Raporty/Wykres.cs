@@ -191,10 +191,11 @@ public static class Wykres
     /// Wykres wybranego rodzaju z wyniku raportu: słupki, słupki poziome, linia, kołowy, Pareto
     /// albo punktowy. Kołowy rysuje się na PieChart, pozostałe na CartesianChart; widoczny jest
     /// tylko ten, który rysuje. Kolumna porównania (domyślnie „miara_poprz” z porównania okresów)
-    /// daje drugą, jaśniejszą serię słupków lub linii.
+    /// daje drugą, jaśniejszą serię słupków lub linii. Kolumna linii (np. marża %) rysuje się na
+    /// słupkach pionowych jako linia na własnej, prawej osi.
     /// </summary>
     public static Opis Zbuduj(CartesianChart chart, PieChart pie, WynikRaportu wynik, EWykres rodzaj, string? miaraId,
-        List<int> wiersze, KolumnaWyniku? kolEtykiety, string? kolPorownania = null)
+        List<int> wiersze, KolumnaWyniku? kolEtykiety, string? kolPorownania = null, string? kolLinii = null)
     {
         var opis = new Opis();
         // The height is read before the visibility changes, while the previously shown control
@@ -221,7 +222,7 @@ public static class Wykres
             case EWykres.Kolowy: return Kolowy(pie, wynik, kol, wiersze, kolEtykiety, fmt, opis);
             case EWykres.Linia: return Linia(chart, wynik, kol, kolPorownania, wiersze, kolEtykiety, fmt, opis);
             case EWykres.Pareto: return Pareto(chart, wynik, kol, wiersze, kolEtykiety, limit, fmt, opis);
-            default: return Slupki(chart, wynik, kol, kolPorownania, wiersze, kolEtykiety, limit, rodzaj == EWykres.SlupkiPoziome, fmt, opis);
+            default: return Slupki(chart, wynik, kol, kolPorownania, wiersze, kolEtykiety, limit, rodzaj == EWykres.SlupkiPoziome, fmt, opis, kolLinii);
         }
     }
 
@@ -251,7 +252,7 @@ public static class Wykres
     }
 
     private static Opis Slupki(CartesianChart chart, WynikRaportu wynik, KolumnaWyniku kol, string? kolPorownania, List<int> wiersze,
-        KolumnaWyniku? kolEtykiety, int limit, bool poziome, string fmt, Opis opis)
+        KolumnaWyniku? kolEtykiety, int limit, bool poziome, string fmt, Opis opis, string? kolLinii)
     {
         var t = wynik.Tabela;
         var pozycje = Pozycje(t, kol.Nazwa, wiersze, kolEtykiety, limit);
@@ -272,12 +273,19 @@ public static class Wykres
         serie.Add(Seria(kol.Naglowek, Akcent, pozycje.Where(p => p.Wiersz >= 0), poziome, fmt));
         if (pozycje.Any(p => p.Wiersz < 0))
             serie.Add(Seria("pozostałe", Szary, pozycje.Where(p => p.Wiersz < 0), poziome, fmt, true));
+        // The line column (e.g. margin %) gets its own axis; a row without a value (a month with
+        // no margin) gets no point rather than a zero.
+        var linia = !poziome && kolLinii is not null && t.Columns.Contains(kolLinii) ? wynik.Kolumna(kolLinii) : null;
+        var fmtLinii = linia is null ? fmt : Siatka.Format(linia.Format) ?? "{0:N2}";
+        if (linia is not null)
+            serie.Add(SeriaLinii(linia.Naglowek, Akcent2, Pozycje(t, linia.Nazwa, wiersze, kolEtykiety, limit).Where(p => p.Wiersz >= 0 && t.Rows[p.Wiersz][linia.Nazwa] is not DBNull), fmtLinii, 1));
         chart.Series = serie.ToArray();
 
         var osKategorii = new Axis { Labels = etykiety, TextSize = 11, LabelsRotation = poziome ? 0 : (etykiety.Length > 8 ? 30 : 0) };
         var osWartosci = new Axis { Name = kol.Naglowek, NameTextSize = 11, Labeler = v => Kompakt(v), TextSize = 11 };
         chart.XAxes = new[] { poziome ? osWartosci : osKategorii };
-        chart.YAxes = new[] { poziome ? osKategorii : osWartosci };
+        chart.YAxes = poziome ? new[] { osKategorii } : linia is null ? new[] { osWartosci }
+            : new[] { osWartosci, new Axis { Name = linia.Naglowek, NameTextSize = 11, Position = AxisPosition.End, Labeler = v => string.Format(CultureInfo.CurrentCulture, fmtLinii, v), TextSize = 11 } };
         return opis;
     }
 
