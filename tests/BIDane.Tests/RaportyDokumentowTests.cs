@@ -225,6 +225,11 @@ public class RaportyZakupuZamowienMagazynuTests(BazaDokumentow baza)
         Assert.Equal((3m, 220m, 21900m), (Dec(Wiersz(w, "typdok", "PZ"), "dokumenty"), Dec(Wiersz(w, "typdok", "PZ"), "przychod_il"), Dec(Wiersz(w, "typdok", "PZ"), "przychod")));
         Assert.Equal([3800m, 2000m, 10m], new[] { "WZ (auto)", "WZ", "RW" }.Select(t => Dec(Wiersz(w, "typdok", t), "rozchod")));
         Assert.Equal([6m, 21900m, 5810m, 16090m], w.Kpi.Select(k => k.Wartosc!.Value));
+
+        // Przychód i rozchód mają po 5 pozycji (PZ 2 + 1 + 2; WZ 2 + 2, RW 1): magazyny zostają pod swoim kierunkiem.
+        var k = Raport("MAG-01", "2024-01-01", "2024-06-30", p => p.Wymiary = ["kierunek", "magazyn"]);
+        Assert.Equal([("przychód", "Magazyn Kraków", 3m), ("przychód", "Magazyn główny", 2m), ("rozchód", "Magazyn główny", 4m), ("rozchód", "Magazyn Kraków", 1m)],
+            k.Tabela.Rows.Cast<DataRow>().Select(r => ((string)r["kierunek"], (string)r["magazyn"], Dec(r, "pozycje"))));
     }
 
     [Fact]

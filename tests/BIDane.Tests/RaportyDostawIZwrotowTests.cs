@@ -75,6 +75,9 @@ public class RaportyDostawTests(BazaDostaw baza)
 
         var wsz = Raport("DST-03", p => { p.Wymiary = ["zgodnosc"]; p.Filtr("tylko_zakupy").Tekst = "0"; });
         Assert.Equal(30m, Dec(Wiersz(wsz, "zgodnosc", "bez dostawcy (produkcja, PZ bez kontrahenta)"), "przyjeto"));
+
+        var inni = Raport("DST-03", p => p.Filtr("zgodnosc").Wybrane = ["2"]);
+        Assert.Equal(4m, Kafle(inni)[0].Item2);
     }
 
     [Fact]

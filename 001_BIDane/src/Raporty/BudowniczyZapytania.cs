@@ -71,8 +71,10 @@ public static class BudowniczyZapytania
             // The window sums the sort aggregate over the keys of this dimension and all earlier
             // ones. Each level is thus ordered by its own total within its parent. For example,
             // with region then product, regions come by region total and products by product total
-            // inside each region.
+            // inside each region. The key then keeps the children of parents with equal totals
+            // together.
             orderBy.Add(Okno(zagr, parOkna) + " DESC");
+            orderBy.Add(klucz);
         }
         foreach (var m in miary)
         {

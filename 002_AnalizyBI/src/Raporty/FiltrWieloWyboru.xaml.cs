@@ -44,8 +44,8 @@ public partial class FiltrWieloWyboru : UserControl
         popup.Closed += (_, _) =>
         {
             // Remember the checked keys as the requested selection, so a later UstawPozycje
-            // without explicit keys restores them.
-            _zadane = _pozycje.Where(p => p.Zaznaczona).Select(p => p.Klucz).ToList();
+            // without explicit keys restores them; an empty list keeps the requested keys.
+            _zadane = Wybrane;
             // Set comparison ignores order and duplicates, so re-ticking the same items does not
             // raise Zmieniono.
             if (!_wybraneNaOtwarciu.SetEquals(Wybrane)) Zmieniono?.Invoke(this, EventArgs.Empty);

@@ -42,6 +42,8 @@ namespace AnalizyBI.Wyszukiwarka
         /// Debounce: a query with no results is saved only after two seconds without typing.
         /// </summary>
         private readonly DispatcherTimer _timerBezWynikow = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
+        /// <summary>Wpisane zapytanie bez wyników jest już zapisane; zmiana tekstu to kasuje.</summary>
+        private bool _zapisanoBezWynikow;
 
         public WyszukiwarkaView()
         {
@@ -66,12 +68,13 @@ namespace AnalizyBI.Wyszukiwarka
         {
             _timerBezWynikow.Stop();
             // Typing may have brought results or cleared the box since the timer started, so both
-            // are checked again at save time.
-            if (_wyniki.Count > 0 || string.IsNullOrWhiteSpace(textSzukaj.Text))
+            // are checked again at save time; a query already saved is not saved twice.
+            if (_wyniki.Count > 0 || string.IsNullOrWhiteSpace(textSzukaj.Text) || _zapisanoBezWynikow)
                 return;
 
             // With no active entity an empty database name is logged.
-            if (!_logBezWynikow.Zapisz(textSzukaj.Text, MainWindow.PodmiotAktywny != null ? MainWindow.PodmiotAktywny.Baza : ""))
+            _zapisanoBezWynikow = _logBezWynikow.Zapisz(textSzukaj.Text, MainWindow.PodmiotAktywny != null ? MainWindow.PodmiotAktywny.Baza : "");
+            if (!_zapisanoBezWynikow)
             {
                 // A failed save with no recorded error writes nothing to the log.
                 if (_logBezWynikow.OstatniBlad != null)
@@ -244,6 +247,7 @@ namespace AnalizyBI.Wyszukiwarka
         private void textSzukaj_TextChanged(object sender, TextChangedEventArgs e)
         {
             // Przy fokusie w polu pokazuje listę, bez fokusu tylko odświeża wyniki.
+            _zapisanoBezWynikow = false;
             if (textSzukaj.IsKeyboardFocused)
                 Pokaz();
             else
