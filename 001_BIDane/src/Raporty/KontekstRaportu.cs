@@ -15,7 +15,7 @@ namespace BI.Dane.Raporty
         public SlownikiPodmiotu Slowniki { get; set; }
         public bool PakietAllInclusive { get; set; }
 
-        public KontekstRaportu(DanePolaczenia polaczenie, int limitSek = 120)
+        public KontekstRaportu(DanePolaczenia polaczenie, int limitSek = BazaSubiekta.DomyslnyLimitSek)
         {
             Polaczenie = polaczenie; LimitSek = limitSek; Dzis = DateTime.Today;
         }

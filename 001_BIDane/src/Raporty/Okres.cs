@@ -24,8 +24,8 @@ namespace BI.Dane.Raporty
 
         public override string ToString()
         {
-            var kkl = System.Globalization.CultureInfo.CurrentCulture;
-            return $"{Od.ToString("d", kkl)} – {DoWlacznie.ToString("d", kkl)}";
+            var kultura = System.Globalization.CultureInfo.CurrentCulture;
+            return $"{Od.ToString("d", kultura)} – {DoWlacznie.ToString("d", kultura)}";
         }
 
         /// <summary>Bezpośrednio poprzedzający okres o tej samej długości.</summary>
@@ -36,13 +36,12 @@ namespace BI.Dane.Raporty
             {
                 // Whole months between the bounds, e.g. 1 Apr to 1 Jul gives 3, so the previous
                 // period is 1 Jan to 1 Apr despite differing day counts.
-                int miesieczny = (Do.Year - Od.Year) * 12 + (Do.Month - Od.Month);
-                if (miesieczny > 0) return new Okres(Od.AddMonths(-miesieczny), Od);
+                int miesiecy = (Do.Year - Od.Year) * 12 + (Do.Month - Od.Month);
+                if (miesiecy > 0) return new Okres(Od.AddMonths(-miesiecy), Od);
             }
             // Otherwise it shifts back by the exact number of days, e.g. a 10-day range moves back
             // 10 days.
-            int d = LiczbaDni;
-            return new Okres(Od.AddDays(-d), Od);
+            return new Okres(Od.AddDays(-LiczbaDni), Od);
         }
 
         /// <summary>Ten sam okres rok wcześniej (sezonowość).</summary>
@@ -58,8 +57,8 @@ namespace BI.Dane.Raporty
                 case EPresetOkresu.TenTydzien:
                     // DayOfWeek has Sunday as 0; adding 6 mod 7 makes Monday 0 and Sunday 6, so on
                     // Sunday the week began six days earlier.
-                    int odd = ((int)dzis.DayOfWeek + 6) % 7;  // poniedziałek = 0
-                    var pon = dzis.AddDays(-odd);
+                    int dniOdPoniedzialku = ((int)dzis.DayOfWeek + 6) % 7;  // poniedziałek = 0
+                    var pon = dzis.AddDays(-dniOdPoniedzialku);
                     return new Okres(pon, pon.AddDays(7));
                 case EPresetOkresu.TenMiesiac:   { var p = new DateTime(dzis.Year, dzis.Month, 1); return new Okres(p, p.AddMonths(1)); }
                 // Quarter index 0 to 3; e.g. May gives 1, so the quarter starts 1 Apr.

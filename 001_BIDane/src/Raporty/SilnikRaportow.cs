@@ -236,8 +236,8 @@ public static class SilnikRaportow
         // The number of calendar years the period spans; for example, Od in 1754 and Do in 1755
         // give 2, and then 1754 − 2 ≥ 1 lets the comparison go ahead. The check stops
         // Poprzedni/RokWczesniej from going below year 1 before the MinSql test runs.
-        var porpos = (o.Do.Year - o.Od.Year + 1);       // zachowanie długości przy „poprzedni okres”
-        if (o.Od.Year - porpos < 1) return null;
+        var latOkresu = (o.Do.Year - o.Od.Year + 1);       // zachowanie długości przy „poprzedni okres”
+        if (o.Od.Year - latOkresu < 1) return null;
         Okres? oPor = par.Porownanie switch
         {
             EPorownanie.PoprzedniOkres => par.Okres.Poprzedni(),
@@ -301,7 +301,7 @@ public static class SilnikRaportow
                 LicznikId = m.LicznikId,
                 MianownikId = m.MianownikId,
                 Opis = m.Opis,
-                Ukryta = !m.Domyslna ? false : false
+                Ukryta = false
             });
     }
 
@@ -316,12 +316,10 @@ public static class SilnikRaportow
             // Non-date values, such as DBNull, are labelled "(brak)".
             var kol = new DataColumn(w.Id + "_e", typeof(string));
             wynik.Tabela.Columns.Add(kol);
-            int pos = wynik.Tabela.Columns.IndexOf(w.Id);
-            kol.SetOrdinal(pos + 1);                    // tuż za kluczem czasowym
+            kol.SetOrdinal(wynik.Tabela.Columns.IndexOf(w.Id) + 1); // tuż za kluczem czasowym
             foreach (DataRow r in wynik.Tabela.Rows)
             {
-                object? v = r[w.Id];
-                r[kol] = v is DateTime d ? EtykietaOkresu(d, w.Granulacja) : "(brak)";
+                r[kol] = r[w.Id] is DateTime d ? EtykietaOkresu(d, w.Granulacja) : "(brak)";
             }
         }
     }
@@ -647,18 +645,18 @@ public static class SilnikRaportow
         wynik.Tabela = tp;
 
         // kolumny wynikowe
-        var k2 = new List<KolumnaWyniku>(wKol);
+        var kolumny = new List<KolumnaWyniku>(wKol);
         EGranulacja przestawna = par.Przestawna;
         foreach (DateTime d in okresy)
-            k2.Add(new KolumnaWyniku
+            kolumny.Add(new KolumnaWyniku
             {
                 Nazwa = "ok_" + d.ToString("yyyyMMdd", CultureInfo.InvariantCulture),
                 Naglowek = EtykietaOkresu(d, przestawna),
                 Format = m.Format,
                 Sumowanie = ESumowanie.Suma
             });
-        k2.Add(new KolumnaWyniku { Nazwa = "razem", Naglowek = "Razem", Format = m.Format, Sumowanie = ESumowanie.Suma });
-        wynik.Kolumny = k2;
+        kolumny.Add(new KolumnaWyniku { Nazwa = "razem", Naglowek = "Razem", Format = m.Format, Sumowanie = ESumowanie.Suma });
+        wynik.Kolumny = kolumny;
         wynik.KolumnyWymiarow = wKol.Where(k => !k.Ukryta).ToList();
         wynik.Ostrzezenia.Add("Tabela przestawna: kolumny = okresy, wartość = „" + m.Nazwa + "”" +
                               (m.Id != par.MiaraGlowna && !string.IsNullOrEmpty(par.MiaraGlowna)

@@ -195,10 +195,9 @@ public static class SqlWspolne
     /// </summary>
     public static string RozrachunekDokumentu(int typDodatni)
     {
-        int dodatni = typDodatni;
         // Instalments of the rozrachunek type passed in count as positive and all others as
         // negative, so the sign of pozostalo depends on the caller's choice.
-        return "OUTER APPLY (SELECT SUM(CASE WHEN r.Typ = " + dodatni + " THEN h.KwotaNierozliczona ELSE -h.KwotaNierozliczona END) AS pozostalo,\n" +
+        return "OUTER APPLY (SELECT SUM(CASE WHEN r.Typ = " + typDodatni + " THEN h.KwotaNierozliczona ELSE -h.KwotaNierozliczona END) AS pozostalo,\n" +
                "                   ISNULL(MIN(CASE WHEN h.KwotaNierozliczona <> 0 THEN h.TerminPlatnosci END), MIN(h.TerminPlatnosci)) AS termin\n" +
                "       FROM ModelDanychContainer.Rozrachunki r JOIN ModelDanychContainer.PozycjeHarmonogramowRozrachunkow h ON h.Rozrachunek_Id = r.Id\n" +
                "       WHERE r.Dokument_Id = d.Id) roz";

@@ -91,7 +91,7 @@ namespace BI.Dane.Wyszukiwarka
     {
       var slowa = BezPomijanych(TekstSzukania.Slowa(tekst));
 
-      var zapytanie = new Zapytanie
+      return new Zapytanie
       {
         Slowa = slowa,
         Literowki = new HashSet<Slowo>(slowa.Where(s =>
@@ -101,8 +101,6 @@ namespace BI.Dane.Wyszukiwarka
         KluczSymbolu = TekstSzukania.KluczSymbolu(tekst),
         Fraza = string.Join(" ", slowa.Select(s => s.Norm)),
       };
-
-      return zapytanie;
     }
 
     private static List<Slowo> BezPomijanych(IEnumerable<Slowo> slowa)

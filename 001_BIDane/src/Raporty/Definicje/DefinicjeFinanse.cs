@@ -1,7 +1,7 @@
 namespace BI.Dane.Raporty.Definicje
 {
     /// <summary>
-    /// Etap 9 - finanse: należności i zobowiązania (struktura wiekowa/aging), harmonogram
+    /// Finanse: należności i zobowiązania (struktura wiekowa/aging), harmonogram
     /// zapłat, terminowość klientów (DSO) oraz spłaty należności. Źródła –
     /// pozycje harmonogramów rozrachunków nexo: kwota nierozliczona przeliczona na PLN
     /// po kursie dokumentu albo z tabeli kursów.
@@ -83,7 +83,7 @@ namespace BI.Dane.Raporty.Definicje
             yield return new Miara("wiek_kw", "Σ dni × kwota", "SUM(w.wiek * w.pozostalo)", EFormat.Liczba, ESumowanie.Suma, false);
         }
 
-        /// <summary>Wymiary kontrahenta wykorzystywane przez raporty Etapu 9 (dłużnik / wierzyciel).</summary>
+        /// <summary>Wymiary kontrahenta wykorzystywane przez raporty finansów (dłużnik / wierzyciel).</summary>
         private static System.Collections.Generic.IEnumerable<Wymiar> WymiaryKontrahentaFinansow(string kto)
         {
             // Whitelist of the shared counterparty dimensions offered by finance reports. Ids not
@@ -251,7 +251,7 @@ namespace BI.Dane.Raporty.Definicje
                 if (m.Id == "p8_14" || m.Id == "p15_30" || m.Id == "p31_60" || m.Id == "p61_90") m.Domyslna = false;
             }
 
-            // Etap 9 - finanse: spłaty należności i wskaźnik DSO w kaflach FIN-03.
+            // Spłaty należności i wskaźnik DSO w kaflach FIN-03.
             KatalogRaportow.Znajdz("FIN-03")
                 .Agregat(Zrodla.Splaty).Miary_(MiarySplat()).Wymiary_(WymiarySplat("Klient"))
                 .Filtry_(FiltrySplat())
@@ -303,7 +303,7 @@ namespace BI.Dane.Raporty.Definicje
             };
             // Otwarte należności odbiorców (raty Typ=1) na dziś, przeliczone na PLN.
             // Nadpłaty i przedpłaty nie są tu odejmowane.
-            System.Data.DataRow a = ctx.Wykonaj(
+            System.Data.DataRow naleznosci = ctx.Wykonaj(
                 "SELECT ISNULL(SUM(x.pozostalo), 0) AS saldo, ISNULL(SUM(CASE WHEN x.termin < @dzis THEN x.pozostalo ELSE 0 END), 0) AS po,\n" +
                 "       SUM(CASE WHEN x.termin < @dzis THEN DATEDIFF(day, x.termin, @dzis) * x.pozostalo ELSE 0 END) / NULLIF(SUM(CASE WHEN x.termin < @dzis THEN x.pozostalo ELSE 0 END), 0) AS sr_po\n" +
                 "FROM (SELECT h.TerminPlatnosci AS termin, ROUND(h.KwotaNierozliczona * rk.kurs, 2) AS pozostalo\n" +
@@ -318,7 +318,7 @@ namespace BI.Dane.Raporty.Definicje
                 "CROSS APPLY (SELECT CASE WHEN rw.KartotekaWalut_Id IS NOT NULL THEN 1.0\n" +
                 "                         ELSE COALESCE(rkd.Kurs / NULLIF(rkd.LiczbaJednostek, 0), rtk.Kurs / NULLIF(rtk.LiczbaJednostek, 0), 1.0) END AS kurs) rk\n" +
                 "      WHERE r.Typ = 1 AND pt.Rodzaj = 1 AND pt.MagazynWalut = 0 AND pt.RodzajRK = 0 AND h.KwotaNierozliczona <> 0) x", p, ct).Rows[0];
-            System.Data.DataRow b = ctx.Wykonaj(
+            System.Data.DataRow sprzedaz = ctx.Wykonaj(
                 "SELECT ISNULL(SUM(ROUND(d.Wartosc_BruttoPoRabacie * ISNULL(kw.Kurs / NULLIF(kw.LiczbaJednostek, 0), 1), 2)), 0) AS brutto\n" +
                 "FROM ModelDanychContainer.Dokumenty d\n" +
                 "JOIN ModelDanychContainer.StatusyDokumentow st ON st.Id = d.StatusDokumentuId\n" +
@@ -326,9 +326,9 @@ namespace BI.Dane.Raporty.Definicje
                 "WHERE d.KlasaDokumentu IN ('DokumentDS', 'DokumentKDS') AND st.Uniewazniony = 0 AND st.Przejsciowy = 0 AND ISNULL(d.DokumentHandlowy_ZastepujeInnyDokumentHandlowy, 0) = 0 AND ISNULL(d.DokumentHandlowy_SprzedazZaliczkowa, 1) <> 2 AND d.DataWprowadzenia >= @od365 AND d.DataWprowadzenia < DATEADD(day, 1, @dzis)", p, ct).Rows[0];
             // The saldo and po columns are wrapped in ISNULL, so they always convert to a decimal.
             // Only sr_po can be DBNull, and that case is checked below.
-            decimal saldo = System.Convert.ToDecimal(a["saldo"]);
-            decimal po = System.Convert.ToDecimal(a["po"]);
-            decimal brutto = System.Convert.ToDecimal(b["brutto"]);
+            decimal saldo = System.Convert.ToDecimal(naleznosci["saldo"]);
+            decimal po = System.Convert.ToDecimal(naleznosci["po"]);
+            decimal brutto = System.Convert.ToDecimal(sprzedaz["brutto"]);
             // DSO = open receivables / gross sales over 365 days × 365. For example, 120 000 / 1
             // 460 000 × 365 = 30.0 days. When sales are zero or negative the result is null and
             // the description says there were no sales, which avoids dividing by zero.
@@ -341,7 +341,7 @@ namespace BI.Dane.Raporty.Definicje
                 Opis = "Cała firma — te same należności co raport „Należności — struktura wiekowa”." });
             w.Kpi.Add(new Kpi { Id = "nal_po", Nazwa = "Otwarte po terminie (dziś)", Wartosc = po, Format = EFormat.Kwota, WzrostDobry = false });
             w.Kpi.Add(new Kpi { Id = "nal_sr", Nazwa = "Śr. opóźnienie otwartych (dni)",
-                Wartosc = a["sr_po"] is System.DBNull ? (decimal?)null : System.Math.Round(System.Convert.ToDecimal(a["sr_po"]), 0), Format = EFormat.Dni, WzrostDobry = false,
+                Wartosc = naleznosci["sr_po"] is System.DBNull ? (decimal?)null : System.Math.Round(System.Convert.ToDecimal(naleznosci["sr_po"]), 0), Format = EFormat.Dni, WzrostDobry = false,
                 Opis = "Dni po terminie niezapłaconych należności, ważone kwotą (opóźnienie otwarte, liczone do dziś)." });
         }
     }
