@@ -16,7 +16,7 @@ public static class Sumy
     public static Dictionary<string, decimal?> Policz(DataTable t, IList<KolumnaWyniku> kolumny, IEnumerable<DataRow>? wiersze = null)
     {
         // Materialised once because the row sequence is enumerated again for each column.
-        var rzad = (wiersze ?? t.Rows.Cast<DataRow>()).ToList();
+        var listaWierszy = (wiersze ?? t.Rows.Cast<DataRow>()).ToList();
         var wyniki = new Dictionary<string, decimal?>();
         var sumyKol = new Dictionary<string, decimal>();
 
@@ -30,7 +30,7 @@ public static class Sumy
             if (k.Sumowanie != ESumowanie.Suma && k.Sumowanie != ESumowanie.Max && k.Sumowanie != ESumowanie.Min && k.Sumowanie != ESumowanie.Srednia) continue;
             decimal suma = 0, mx = 0, mn = 0; int n = 0;
             bool init = false;
-            foreach (var r in rzad)
+            foreach (var r in listaWierszy)
             {
                 var v = r[k.Nazwa];
                 if (v == null || v == DBNull.Value) continue;
@@ -68,7 +68,7 @@ public static class Sumy
                     // Numerator or denominator columns not aggregated above are summed here over
                     // the same rows.
                     decimal suma = 0;
-                    foreach (var r in rzad) { var v = r[id]; if (v != null && v != DBNull.Value) try { suma += Convert.ToDecimal(v, CultureInfo.InvariantCulture); } catch { } }
+                    foreach (var r in listaWierszy) { var v = r[id]; if (v != null && v != DBNull.Value) try { suma += Convert.ToDecimal(v, CultureInfo.InvariantCulture); } catch { } }
                     sumyKol[id] = suma;
                 }
             // Ratio of sums: numerator 30 and denominator 200 give 15 for a Procent column; a zero

@@ -20,13 +20,13 @@ public static class Drazenie
         // The list runs on a temporary definition: same module, source, filters and fixed
         // parameters as the clicked report, with its own id suffix. The clicked report's
         // definition is never modified.
-        var tmp = new DefinicjaRaportu(def.Id + "#lista", def.Modul, "", "Szczegóły", "", false);
-        tmp.Rejestr(def.Zrodlo);
-        tmp.Filtry_(def.Filtry);
-        foreach (var stały in def.StaleParametry) tmp.StaleParametry[stały.Key] = stały.Value;
+        var defListy = new DefinicjaRaportu(def.Id + "#lista", def.Modul, "", "Szczegóły", "", false);
+        defListy.Rejestr(def.Zrodlo);
+        defListy.Filtry_(def.Filtry);
+        foreach (var stały in def.StaleParametry) defListy.StaleParametry[stały.Key] = stały.Value;
         // The parameters are cloned, so the added drill filters, the row limit and the cleared
         // dimensions do not leak back into the parameters of the report on screen.
-        var par2 = par.Klon();
+        var parListy = par.Klon();
 
         // With no clicked row or no result, the list shows the whole report's source under its own
         // filters.
@@ -37,9 +37,9 @@ public static class Drazenie
             {
                 var wym = def.Wymiary.FirstOrDefault(w => w.Id == kol.WymiarId);
                 if (wym == null) continue;
-                var kolumn = kol.KolumnaKlucza ?? kol.Nazwa;
-                if (!wiersz.Table.Columns.Contains(kolumn)) continue;
-                var wartosc = wiersz[kolumn];
+                var kolumna = kol.KolumnaKlucza ?? kol.Nazwa;
+                if (!wiersz.Table.Columns.Contains(kolumna)) continue;
+                var wartosc = wiersz[kolumna];
                 // Parameter names dr0, dr1, … are numbered only for dimension columns that produce
                 // a filter, so each criterion gets a distinct name within the temporary
                 // definition; the counter is shared by all three branches.
@@ -60,19 +60,19 @@ public static class Drazenie
                     // cell.
                     var wyr = SqlWspolne.Okres(wym.Granulacja, wym.SqlKlucz);
                     var f = new DefinicjaFiltru(p, wym.Nazwa, ETypFiltru.Zakres, wyr + " >= {p} AND " + wyr + " < {p2}").Wymaga(wym.Joiny ?? []);
-                    tmp.Filtr(f);
+                    defListy.Filtr(f);
                     // For a range filter the start goes in Obiekt ({p}) and the end in Obiekt2
                     // ({p2}).
-                    var w = par2.Filtr(p); w.Obiekt = od; w.Obiekt2 = doDaty;
+                    var w = parListy.Filtr(p); w.Obiekt = od; w.Obiekt2 = doDaty;
                 }
-                else if (wartosc == null || wartosc == DBNull.Value || (wartosc is string s && s == "(brak)" && kolumn == kol.Nazwa && kol.KolumnaKlucza == kol.Nazwa))
+                else if (wartosc == null || wartosc == DBNull.Value || (wartosc is string s && s == "(brak)" && kolumna == kol.Nazwa && kol.KolumnaKlucza == kol.Nazwa))
                 {
                     // A missing value becomes an IS NULL switch, because "= {p}" with NULL never
                     // matches in SQL. The "(brak)" text is treated as missing only when the
                     // displayed column is itself the key column. Only then is "(brak)" the
                     // placeholder rather than real data.
                     var f = new DefinicjaFiltru(p, wym.Nazwa, ETypFiltru.Przelacznik, wym.SqlKlucz + " IS NULL", "1").Wymaga(wym.Joiny ?? []);
-                    tmp.Filtr(f);
+                    defListy.Filtr(f);
                 }
                 else
                 {
@@ -80,23 +80,23 @@ public static class Drazenie
                     // column (KolumnaKlucza) is read in preference to the display name, so the
                     // filter uses an id rather than a label where one exists.
                     var f = new DefinicjaFiltru(p, wym.Nazwa, ETypFiltru.Wartosc, wym.SqlKlucz + " = {p}").Wymaga(wym.Joiny ?? []);
-                    tmp.Filtr(f);
+                    defListy.Filtr(f);
                     // Text values pass through TekstParametr with a length of 255 before binding.
                     // Non-text values are bound as they are.
-                    par2.Filtr(p).Obiekt = wartosc is string tekst ? BazaSubiekta.TekstParametr(tekst, 255) : wartosc;
+                    parListy.Filtr(p).Obiekt = wartosc is string tekst ? BazaSubiekta.TekstParametr(tekst, 255) : wartosc;
                 }
             }
         }
 
         // Columns are added after the drill filters, and each source defines its own column set.
         // An unknown source throws here, before anything is executed.
-        KolumnyListy(tmp, def.Zrodlo.Id);
-        par2.LimitWierszy = Limit;
+        KolumnyListy(defListy, def.Zrodlo.Id);
+        parListy.LimitWierszy = Limit;
         // Clearing the dimensions makes the engine return individual rows rather than grouped
         // sums. Limit caps the list at 2000 rows.
-        par2.Wymiary = [];
+        parListy.Wymiary = [];
 
-        var wynikListy = SilnikRaportow.Wykonaj(tmp, par2, ctx, anulowanie);
+        var wynikListy = SilnikRaportow.Wykonaj(defListy, parListy, ctx, anulowanie);
         // The list shows the clicked report's period only when that report has one.
         wynikListy.Okres = def.MaOkres ? par.Okres : null;
         return wynikListy;
@@ -118,12 +118,12 @@ public static class Drazenie
     };
 
     /// <summary>Nagłówki dokumentów zsumowane z pozycji.</summary>
-    private static DefinicjaRaportu DokumentyZPozycji(DefinicjaRaportu tmp)
+    private static DefinicjaRaportu DokumentyZPozycji(DefinicjaRaportu def)
     {
         // Position-level sources yield one row per item, so every header column is wrapped in MAX
         // and the document count of positions is COUNT(*). Callers must add Grupuj("d.Id") for
         // these aggregates to be valid.
-        tmp.Kolumna(new KolumnaRejestru("dok_id", "Id", "d.Id", EFormat.Liczba, ESumowanie.Brak, false).Ukryj())
+        def.Kolumna(new KolumnaRejestru("dok_id", "Id", "d.Id", EFormat.Liczba, ESumowanie.Brak, false).Ukryj())
            .Kolumna(new KolumnaRejestru("numer", "Numer", "MAX(d.NumerWewnetrzny_PelnaSygnatura)", EFormat.Tekst, ESumowanie.Brak, false))
            .Kolumna(new KolumnaRejestru("typ", "Typ", "MAX(d.Symbol)", EFormat.Tekst, ESumowanie.Brak, false))
            .Kolumna(new KolumnaRejestru("data", "Data", "MAX(d.DataWprowadzenia)", EFormat.Data, ESumowanie.Brak, false))
@@ -132,17 +132,17 @@ public static class Drazenie
            .Kolumna(new KolumnaRejestru("pozycje", "Pozycje", "COUNT(*)", EFormat.Liczba, ESumowanie.Suma, false));
         // Marks rows of this list as documents, so a further click opens PozycjeDokumentu by the
         // hidden dok_id.
-        tmp.Drazenie = EDrazenie.Dokumenty;
-        return tmp;
+        def.Drazenie = EDrazenie.Dokumenty;
+        return def;
     }
 
     /// <summary>Nagłówki dokumentów z podanymi wyrażeniami kwot i terminu.</summary>
-    private static void DokumentyZNaglowkow(DefinicjaRaportu tmp, string netto, string brutto, string termin, params string[] joinyTerminu)
+    private static void DokumentyZNaglowkow(DefinicjaRaportu def, string netto, string brutto, string termin, params string[] joinyTerminu)
     {
         // Header-level sources already have one row per document, so no aggregates or grouping are
         // used. The net, gross and due-date expressions differ per source and are supplied by the
         // caller, along with the joins the due date needs.
-        tmp.Kolumna(new KolumnaRejestru("dok_id", "Id", "d.Id", EFormat.Liczba, ESumowanie.Brak, false).Ukryj())
+        def.Kolumna(new KolumnaRejestru("dok_id", "Id", "d.Id", EFormat.Liczba, ESumowanie.Brak, false).Ukryj())
            .Kolumna(new KolumnaRejestru("numer", "Numer", "d.NumerWewnetrzny_PelnaSygnatura", EFormat.Tekst, ESumowanie.Brak, false))
            .Kolumna(new KolumnaRejestru("typ", "Typ", "d.Symbol", EFormat.Tekst, ESumowanie.Brak, false))
            .Kolumna(new KolumnaRejestru("data", "Data", "d.DataWprowadzenia", EFormat.Data, ESumowanie.Brak, false))
@@ -153,7 +153,7 @@ public static class Drazenie
            .Kolumna(new KolumnaRejestru("termin", "Termin", termin, EFormat.Data, ESumowanie.Brak, false).Wymaga(joinyTerminu))
            .Kolumna(new KolumnaRejestru("wystawil", "Wystawił", "COALESCE(u.Nazwa, NULLIF(LTRIM(RTRIM(ISNULL(uo.Imie, '') + ' ' + ISNULL(uo.Nazwisko, ''))), ''))", EFormat.Tekst, ESumowanie.Brak, false).Wymaga("u"))
            .Sortuj("d.DataWprowadzenia DESC, d.NumerWewnetrzny_PelnaSygnatura");
-        tmp.Drazenie = EDrazenie.Dokumenty;
+        def.Drazenie = EDrazenie.Dokumenty;
     }
 
     // ---- kolumny listy szczegółów, osobno dla każdego źródła ----
@@ -186,33 +186,33 @@ public static class Drazenie
     /// Looks up the column set for a source id; every source that can be drilled into must have an
     /// entry in ListyWgZrodla.
     /// </summary>
-    private static void KolumnyListy(DefinicjaRaportu tmp, string zrodlo)
+    private static void KolumnyListy(DefinicjaRaportu def, string zrodlo)
     {
         if (!ListyWgZrodla.TryGetValue(zrodlo, out var dodaj)) throw new InvalidOperationException($"Źródło „{zrodlo}” nie ma listy szczegółów.");
-        dodaj(tmp);
+        dodaj(def);
     }
 
     /// <summary>Sprzedaż albo zakup zsumowane do dokumentów — ilość i wartość, a przy sprzedaży także koszt i marża.</summary>
-    private static void ListaHandlowa(DefinicjaRaportu tmp, bool sprzedaz)
+    private static void ListaHandlowa(DefinicjaRaportu def, bool sprzedaz)
     {
         // Net, gross and quantity are sums over positions of the clicked document. Cost and margin
         // are added only for sales, where margin = net − cost; for example, 120.00 − 80.00 =
         // 40.00.
-        DokumentyZPozycji(tmp)
+        DokumentyZPozycji(def)
            .Kolumna(new KolumnaRejestru("ilosc", "Ilość", "SUM(w.ilosc)", EFormat.Ilosc, ESumowanie.Suma, false))
            .Kolumna(new KolumnaRejestru("netto", "Netto", "SUM(w.netto)", EFormat.Kwota, ESumowanie.Suma, false))
            .Kolumna(new KolumnaRejestru("brutto", "Brutto", "SUM(w.brutto)", EFormat.Kwota, ESumowanie.Suma, false));
         if (sprzedaz)
-            tmp.Kolumna(new KolumnaRejestru("koszt", "Koszt własny", "SUM(w.koszt)", EFormat.Kwota, ESumowanie.Suma, false))
+            def.Kolumna(new KolumnaRejestru("koszt", "Koszt własny", "SUM(w.koszt)", EFormat.Kwota, ESumowanie.Suma, false))
                .Kolumna(new KolumnaRejestru("marza", "Marża", "SUM(w.netto - w.koszt)", EFormat.Kwota, ESumowanie.Suma, false));
         // The issuer is wrapped in MAX because of the grouping by document.
-        tmp.Kolumna(new KolumnaRejestru("wystawil", "Wystawił", "MAX(COALESCE(u.Nazwa, NULLIF(LTRIM(RTRIM(ISNULL(uo.Imie, '') + ' ' + ISNULL(uo.Nazwisko, ''))), '')))", EFormat.Tekst, ESumowanie.Brak, false).Wymaga("u"))
+        def.Kolumna(new KolumnaRejestru("wystawil", "Wystawił", "MAX(COALESCE(u.Nazwa, NULLIF(LTRIM(RTRIM(ISNULL(uo.Imie, '') + ' ' + ISNULL(uo.Nazwisko, ''))), '')))", EFormat.Tekst, ESumowanie.Brak, false).Wymaga("u"))
            .Grupuj("d.Id").Sortuj("MAX(d.DataWprowadzenia) DESC, MAX(d.NumerWewnetrzny_PelnaSygnatura)");
     }
 
     /// <summary>Dokumenty bez faktury — wiek to maksimum z pozycji (najstarszy towar na dokumencie).</summary>
-    private static void ListaBezFaktury(DefinicjaRaportu tmp) =>
-        DokumentyZPozycji(tmp)
+    private static void ListaBezFaktury(DefinicjaRaportu def) =>
+        DokumentyZPozycji(def)
             .Kolumna(new KolumnaRejestru("ilosc", "Ilość", "SUM(w.ilosc)", EFormat.Ilosc, ESumowanie.Suma, false))
             .Kolumna(new KolumnaRejestru("netto", "Netto", "SUM(w.netto)", EFormat.Kwota, ESumowanie.Suma, false))
             .Kolumna(new KolumnaRejestru("koszt", "Wartość magazynowa", "SUM(w.koszt)", EFormat.Kwota, ESumowanie.Suma, false))
@@ -220,24 +220,24 @@ public static class Drazenie
             .Grupuj("d.Id").Sortuj("MAX(d.DataWprowadzenia), MAX(d.NumerWewnetrzny_PelnaSygnatura)");
 
     /// <summary>Ilości i wartości ze znakiem kierunku ruchu.</summary>
-    private static void ListaMagazynowa(DefinicjaRaportu tmp) =>
-        DokumentyZPozycji(tmp)
+    private static void ListaMagazynowa(DefinicjaRaportu def) =>
+        DokumentyZPozycji(def)
             .Kolumna(new KolumnaRejestru("ilosc", "Ilość (± kierunek)", "SUM(w.ruch_il)", EFormat.Ilosc, ESumowanie.Suma, false))
             .Kolumna(new KolumnaRejestru("wartosc", "Wartość mag. (± kierunek)", "SUM(w.ruch_wart)", EFormat.Kwota, ESumowanie.Suma, false))
             .Kolumna(new KolumnaRejestru("wystawil", "Wystawił", "MAX(COALESCE(u.Nazwa, NULLIF(LTRIM(RTRIM(ISNULL(uo.Imie, '') + ' ' + ISNULL(uo.Nazwisko, ''))), '')))", EFormat.Tekst, ESumowanie.Brak, false).Wymaga("u"))
             .Grupuj("d.Id").Sortuj("MAX(d.DataWprowadzenia) DESC, MAX(d.NumerWewnetrzny_PelnaSygnatura)");
 
     /// <summary>Sprzedaż i zakup: netto i brutto przeliczone na PLN kursem dokumentu.</summary>
-    private static void ListaNaglowkowHandlowych(DefinicjaRaportu tmp) =>
-        DokumentyZNaglowkow(tmp, "ROUND(d.Wartosc_NettoPoRabacie * x.kurs, 2)", "ROUND(d.Wartosc_BruttoPoRabacie * x.kurs, 2)",
+    private static void ListaNaglowkowHandlowych(DefinicjaRaportu def) =>
+        DokumentyZNaglowkow(def, "ROUND(d.Wartosc_NettoPoRabacie * x.kurs, 2)", "ROUND(d.Wartosc_BruttoPoRabacie * x.kurs, 2)",
                             "roz.termin", "roz");
 
     /// <summary>Kwoty rat w PLN i w walucie rozrachunku, wiek od terminu.</summary>
-    private static void ListaRozrachunkow(DefinicjaRaportu tmp)
+    private static void ListaRozrachunkow(DefinicjaRaportu def)
     {
         // One row per instalment. The hidden nzf_id is the receivable id that SplatyRozrachunku
         // takes when the row is drilled (EDrazenie.Splaty).
-        tmp.Kolumna(new KolumnaRejestru("nzf_id", "Id", "r.Id", EFormat.Liczba, ESumowanie.Brak, false).Ukryj())
+        def.Kolumna(new KolumnaRejestru("nzf_id", "Id", "r.Id", EFormat.Liczba, ESumowanie.Brak, false).Ukryj())
            .Kolumna(new KolumnaRejestru("dok_id", "IdDok", "r.Dokument_Id", EFormat.Liczba, ESumowanie.Brak, false).Ukryj())
            .Kolumna(new KolumnaRejestru("numer", "Dokument", "COALESCE(rd.NumerWewnetrzny_PelnaSygnatura, r.DokumentZrodlowy)", EFormat.Tekst, ESumowanie.Brak, false))
            .Kolumna(new KolumnaRejestru("rata", "Rata", "h.LiczbaPorzadkowa", EFormat.Liczba, ESumowanie.Brak, false))
@@ -250,12 +250,12 @@ public static class Drazenie
            .Kolumna(new KolumnaRejestru("waluta", "Waluta", "rw.Symbol", EFormat.Tekst, ESumowanie.Brak, false))
            .Kolumna(new KolumnaRejestru("pozostalo_wal", "Pozostało (waluta)", "h.KwotaNierozliczona", EFormat.Kwota, ESumowanie.Brak, false))
            .Sortuj("w.wiek DESC, w.pozostalo DESC");
-        tmp.Drazenie = EDrazenie.Splaty;
+        def.Drazenie = EDrazenie.Splaty;
     }
 
-    private static void ListaSplat(DefinicjaRaportu tmp)
+    private static void ListaSplat(DefinicjaRaportu def)
     {
-        tmp.Kolumna(new KolumnaRejestru("numer", "Dokument", "COALESCE(d.NumerWewnetrzny_PelnaSygnatura, r.DokumentZrodlowy)", EFormat.Tekst, ESumowanie.Brak, false))
+        def.Kolumna(new KolumnaRejestru("numer", "Dokument", "COALESCE(d.NumerWewnetrzny_PelnaSygnatura, r.DokumentZrodlowy)", EFormat.Tekst, ESumowanie.Brak, false))
            .Kolumna(new KolumnaRejestru("kontrahent", "Kontrahent", "k.NazwaSkrocona", EFormat.Tekst, ESumowanie.Brak, false))
            .Kolumna(new KolumnaRejestru("termin", "Termin płatności", "sp.termin", EFormat.Data, ESumowanie.Brak, false))
            .Kolumna(new KolumnaRejestru("data_splaty", "Data spłaty", "sp.data_splaty", EFormat.Data, ESumowanie.Brak, false))
@@ -268,9 +268,9 @@ public static class Drazenie
     /// One row per item and warehouse. The hidden tw_id drives DostawyTowaru on a further click
     /// (EDrazenie.Dostawy).
     /// </summary>
-    private static void ListaStanow(DefinicjaRaportu tmp)
+    private static void ListaStanow(DefinicjaRaportu def)
     {
-        tmp.Kolumna(new KolumnaRejestru("tw_id", "Id", "t.Id", EFormat.Liczba, ESumowanie.Brak, false).Ukryj())
+        def.Kolumna(new KolumnaRejestru("tw_id", "Id", "t.Id", EFormat.Liczba, ESumowanie.Brak, false).Ukryj())
            .Kolumna(new KolumnaRejestru("symbol", "Symbol", "t.Symbol", EFormat.Tekst, ESumowanie.Brak, false))
            .Kolumna(new KolumnaRejestru("nazwa", "Nazwa", "t.Nazwa", EFormat.Tekst, ESumowanie.Brak, false))
            .Kolumna(new KolumnaRejestru("magazyn", "Magazyn", "m.Nazwa", EFormat.Tekst, ESumowanie.Brak, false).Wymaga("m"))
@@ -279,19 +279,19 @@ public static class Drazenie
            .Kolumna(new KolumnaRejestru("wartosc", "Wartość", "s.wartosc", EFormat.Kwota, ESumowanie.Suma, false))
            .Kolumna(new KolumnaRejestru("najstarsza", "Najstarsza dostawa", "s.najstarsza", EFormat.Data, ESumowanie.Brak, false))
            .Sortuj("s.wartosc DESC");
-        tmp.Drazenie = EDrazenie.Dostawy;
+        def.Drazenie = EDrazenie.Dostawy;
     }
 
-    private static void ListaTowarow(DefinicjaRaportu tmp) =>
-        tmp.Kolumna(new KolumnaRejestru("tw_id", "Id", "t.Id", EFormat.Liczba, ESumowanie.Brak, false).Ukryj())
+    private static void ListaTowarow(DefinicjaRaportu def) =>
+        def.Kolumna(new KolumnaRejestru("tw_id", "Id", "t.Id", EFormat.Liczba, ESumowanie.Brak, false).Ukryj())
            .Kolumna(new KolumnaRejestru("symbol", "Symbol", "t.Symbol", EFormat.Tekst, ESumowanie.Brak, false))
            .Kolumna(new KolumnaRejestru("nazwa", "Nazwa", "t.Nazwa", EFormat.Tekst, ESumowanie.Brak, false))
            .Kolumna(new KolumnaRejestru("stan", "Stan", "ISNULL(s.stan, 0)", EFormat.Ilosc, ESumowanie.Suma, false))
            .Kolumna(new KolumnaRejestru("wartosc", "Wartość", "ISNULL(wp.wartosc, 0)", EFormat.Kwota, ESumowanie.Suma, false))
            .Sortuj("t.Nazwa");
 
-    private static void ListaKontrahentow(DefinicjaRaportu tmp) =>
-        tmp.Kolumna(new KolumnaRejestru("kh_id", "Id", "k.Id", EFormat.Liczba, ESumowanie.Brak, false).Ukryj())
+    private static void ListaKontrahentow(DefinicjaRaportu def) =>
+        def.Kolumna(new KolumnaRejestru("kh_id", "Id", "k.Id", EFormat.Liczba, ESumowanie.Brak, false).Ukryj())
            .Kolumna(new KolumnaRejestru("symbol", "Symbol", "k.Sygnatura_PelnaSygnatura", EFormat.Tekst, ESumowanie.Brak, false))
            .Kolumna(new KolumnaRejestru("nazwa", "Nazwa", "k.NazwaSkrocona", EFormat.Tekst, ESumowanie.Brak, false))
            .Kolumna(new KolumnaRejestru("nip", "NIP", "k.NIP", EFormat.Tekst, ESumowanie.Brak, false))
@@ -300,9 +300,9 @@ public static class Drazenie
 
     /// <summary>Jedna dostawa = jeden wiersz: ile przyjęto, ile sprzedano, zwrócono i wydano
     /// oraz ile z niej zostało na stanie dziś.</summary>
-    private static void ListaDostaw(DefinicjaRaportu tmp)
+    private static void ListaDostaw(DefinicjaRaportu def)
     {
-        tmp.Kolumna(new KolumnaRejestru("partia_id", "Id", "pa.Id", EFormat.Liczba, ESumowanie.Brak, false).Ukryj())
+        def.Kolumna(new KolumnaRejestru("partia_id", "Id", "pa.Id", EFormat.Liczba, ESumowanie.Brak, false).Ukryj())
            .Kolumna(new KolumnaRejestru("data", "Przyjęto dnia", "a.Data", EFormat.Data, ESumowanie.Brak, false))
            .Kolumna(new KolumnaRejestru("dokument", "Dokument przyjęcia", "CASE WHEN fz.Id IS NOT NULL THEN fz.NumerWewnetrzny_PelnaSygnatura + ' / ' ELSE '' END + d.NumerWewnetrzny_PelnaSygnatura", EFormat.Tekst, ESumowanie.Brak, false))
            .Kolumna(new KolumnaRejestru("kod", "Kod dostawy", "pa.Numer", EFormat.Tekst, ESumowanie.Brak, false))
@@ -317,21 +317,21 @@ public static class Drazenie
            .Kolumna(new KolumnaRejestru("wartosc", "Wartość na stanie", "stn.wart_pozostala", EFormat.Kwota, ESumowanie.Suma, false))
            .Sortuj("a.Data DESC, pa.Id DESC");
         // The hidden partia_id drives RuchyDostawy on a further click (EDrazenie.Partie).
-        tmp.Drazenie = EDrazenie.Partie;
+        def.Drazenie = EDrazenie.Partie;
     }
 
     /// <summary>Dokumenty sprzedaży towaru z dostaw — kody dostaw, ilość, netto i koszt po cenie dostawy.</summary>
-    private static void ListaSprzedazyZDostaw(DefinicjaRaportu tmp) =>
-        DokumentyZPozycji(tmp)
+    private static void ListaSprzedazyZDostaw(DefinicjaRaportu def) =>
+        DokumentyZPozycji(def)
             .Kolumna(new KolumnaRejestru("kody", "Kody dostaw", "CASE WHEN COUNT(DISTINCT pa.Numer) > 1 THEN MIN(pa.Numer) + ' (+' + CONVERT(varchar(10), COUNT(DISTINCT pa.Numer) - 1) + ')' ELSE MIN(pa.Numer) END", EFormat.Tekst, ESumowanie.Brak, false))
             .Kolumna(new KolumnaRejestru("ilosc", "Ilość", "SUM(w.ilosc)", EFormat.Ilosc, ESumowanie.Suma, false))
             .Kolumna(new KolumnaRejestru("netto", "Netto", "SUM(w.netto)", EFormat.Kwota, ESumowanie.Suma, false))
             .Kolumna(new KolumnaRejestru("koszt", "Koszt (cena dostawy)", "SUM(w.koszt)", EFormat.Kwota, ESumowanie.Suma, false))
             .Grupuj("d.Id").Sortuj("MAX(d.DataWprowadzenia) DESC, MAX(d.NumerWewnetrzny_PelnaSygnatura)");
 
-    private static void ListaZwrotow(DefinicjaRaportu tmp)
+    private static void ListaZwrotow(DefinicjaRaportu def)
     {
-        tmp.Kolumna(new KolumnaRejestru("dok_id", "Id", "d.Id", EFormat.Liczba, ESumowanie.Brak, false).Ukryj())
+        def.Kolumna(new KolumnaRejestru("dok_id", "Id", "d.Id", EFormat.Liczba, ESumowanie.Brak, false).Ukryj())
            .Kolumna(new KolumnaRejestru("numer", "Numer", "MAX(d.NumerWewnetrzny_PelnaSygnatura)", EFormat.Tekst, ESumowanie.Brak, false))
            .Kolumna(new KolumnaRejestru("typ", "Typ", "MAX(d.Symbol)", EFormat.Tekst, ESumowanie.Brak, false))
            .Kolumna(new KolumnaRejestru("data", "Data zwrotu", "MAX(d.DataWprowadzenia)", EFormat.Data, ESumowanie.Brak, false))
@@ -343,7 +343,7 @@ public static class Drazenie
            .Kolumna(new KolumnaRejestru("netto", "Wartość netto", "SUM(w.netto)", EFormat.Kwota, ESumowanie.Suma, false))
            .Kolumna(new KolumnaRejestru("dni", "Dni od sprzedaży", "MAX(w.dni)", EFormat.Dni, ESumowanie.Brak, false))
            .Grupuj("d.Id").Sortuj("MAX(d.DataWprowadzenia) DESC, MAX(d.NumerWewnetrzny_PelnaSygnatura)");
-        tmp.Drazenie = EDrazenie.Dokumenty;
+        def.Drazenie = EDrazenie.Dokumenty;
     }
 
     /// <summary>Ruchy jednej dostawy w kolejności: przyjęcie, potem wszystko, co z niej poszło i kiedy —

@@ -224,9 +224,9 @@ public static class Pulpit
 
         // ToDictionary throws if two rows carry the same month, so the report must return one row
         // per month.
-        var na = rB.Tabela.Rows.Cast<DataRow>().Where(r => r["miesiac"] is DateTime)
+        var wierszeB = rB.Tabela.Rows.Cast<DataRow>().Where(r => r["miesiac"] is DateTime)
             .ToDictionary(r => (DateTime)r["miesiac"], r => r);
-        var r2 = rR.Tabela.Rows.Cast<DataRow>().Where(r => r["miesiac"] is DateTime)
+        var wierszeR = rR.Tabela.Rows.Cast<DataRow>().Where(r => r["miesiac"] is DateTime)
             .ToDictionary(r => ((DateTime)r["miesiac"]).AddYears(1), r => r); // klucz = data „tego” miesiąca
 
         // The end is exclusive, and Ostatnie12Miesiecy ends tomorrow, so the loop produces exactly
@@ -239,8 +239,8 @@ public static class Pulpit
             t.Rows.Add(
                 d,
                 d.ToString("MM.yyyy", CultureInfo.InvariantCulture),
-                na.TryGetValue(d, out var a0) && a0["netto"] is not DBNull ? Convert.ToDecimal(a0["netto"], CultureInfo.InvariantCulture) : 0m,
-                r2.TryGetValue(d, out var a1) && a1["netto"] is not DBNull ? Convert.ToDecimal(a1["netto"], CultureInfo.InvariantCulture) : 0m,
+                wierszeB.TryGetValue(d, out var a0) && a0["netto"] is not DBNull ? Convert.ToDecimal(a0["netto"], CultureInfo.InvariantCulture) : 0m,
+                wierszeR.TryGetValue(d, out var a1) && a1["netto"] is not DBNull ? Convert.ToDecimal(a1["netto"], CultureInfo.InvariantCulture) : 0m,
                 (object?)(a0 != null && a0["marza_proc"] is not DBNull ? Convert.ToDecimal(a0["marza_proc"], CultureInfo.InvariantCulture) : DBNull.Value));
         }
 
@@ -253,8 +253,7 @@ public static class Pulpit
         w.Kolumny.Add(new() { Nazwa = "marza_proc", Naglowek = "Marża %", Format = EFormat.Procent, Sumowanie = ESumowanie.Brak });
         w.KolumnyWymiarow.Add(lbl);
 
-        var par = Par(o, EPorownanie.RokWczesniej, "miesiac");
-        return new WynikKafla { RaportId = "SPR-01", Parametry = par, Wynik = w, CzasMs = sw.ElapsedMilliseconds, Podpis = o.ToString() };
+        return new WynikKafla { RaportId = "SPR-01", Parametry = Par(o, EPorownanie.RokWczesniej, "miesiac"), Wynik = w, CzasMs = sw.ElapsedMilliseconds, Podpis = o.ToString() };
     }
 
     /// <summary>Porównanie bieżącego okresu z poprzednim: tydzień, miesiąc lub rok.</summary>
@@ -367,7 +366,7 @@ public static class Pulpit
         // With no grouping dimension, the report returns one totals row. Wart reads that row as
         // the comparison base for the delta, which covers only the same days of the previous
         // period.
-        var rB1 = Raport(zr.Raport, ParPorownania(zr, z.Poprzedni, EPorownanie.Brak, null), ctx, ct); // te same dni poprzedniego okresu — do delty
+        var rPTeSameDni = Raport(zr.Raport, ParPorownania(zr, z.Poprzedni, EPorownanie.Brak, null), ctx, ct); // te same dni poprzedniego okresu — do delty
 
         var dane = TabelaPorownania(z, zr, rB.Tabela, rP.Tabela);
         var nazwaPor = $"{z.NazwaPorownania} ({z.Poprzedni})";
@@ -391,14 +390,14 @@ public static class Pulpit
             Id = "kwota", Nazwa = zr.NazwaKwoty, Format = EFormat.Kwota, Wartosc = sumaB,
             PorownanieBezDanych = brakPoprz, OpisPorownania = nazwaPor,
             Opis = $"Wartość netto w okresie {z.Biezacy}; delta wobec tych samych dni: {z.Poprzedni}.",
-            Poprzednia = Wart(rB1.Tabela, zr.Kwota) ?? 0m,
+            Poprzednia = Wart(rPTeSameDni.Tabela, zr.Kwota) ?? 0m,
         });
         w.Wskazniki.Add(new Kpi
         {
             Id = "liczba", Nazwa = zr.NazwaLiczby, Format = EFormat.Liczba, Wartosc = sumaBD,
             PorownanieBezDanych = brakPoprz, OpisPorownania = nazwaPor,
             Opis = $"Liczba dokumentów w okresie {z.Biezacy}; delta wobec tych samych dni: {z.Poprzedni}.",
-            Poprzednia = Wart(rB1.Tabela, zr.Liczba) ?? 0m,
+            Poprzednia = Wart(rPTeSameDni.Tabela, zr.Liczba) ?? 0m,
         });
         return w;
     }
@@ -466,7 +465,7 @@ public static class Pulpit
         var usunieto = UsunWierszeBezKlucza(r, "kontrahent_k");
         // Keeps the first n rows in the order the report returned them. Clone copies the schema
         // only, and ImportRow copies each kept row.
-        Ucnij(r, 5);
+        Utnij(r, 5);
         return new WynikKafla { RaportId = "KH-01", Parametry = Par(Mtd(ctx.Dzis), EPorownanie.PoprzedniOkres, "kontrahent"), Wynik = r, CzasMs = sw.ElapsedMilliseconds, Podpis = Mtd(ctx.Dzis) + (usunieto ? " · bez sprzedaży paragonowej bez kontrahenta" : "") };
     }
 
@@ -476,7 +475,7 @@ public static class Pulpit
         var p = Par(Mtd(ctx.Dzis), EPorownanie.Brak, "towar");
         p.Miary = ["netto", "ilosc"];
         var r = Raport("SPR-01", p, ctx, ct);
-        Ucnij(r, 5);
+        Utnij(r, 5);
         return new WynikKafla { RaportId = "TOW-01", Parametry = Par(Mtd(ctx.Dzis), EPorownanie.PoprzedniOkres, "towar"), Wynik = r, CzasMs = sw.ElapsedMilliseconds, Podpis = Mtd(ctx.Dzis).ToString() };
     }
 
@@ -506,9 +505,9 @@ public static class Pulpit
 
         var ile = Par(Ostatnie365(dzis), EPorownanie.Brak);
         ile.Miary = ["pozycje_zam", "koszt_zam"];
-        var dociz = Raport("TOW-07", ile, ctx, ct);
-        var doZam = Wart(dociz.Tabela, "pozycje_zam");
-        var koszt = Wart(dociz.Tabela, "koszt_zam");
+        var rDoZam = Raport("TOW-07", ile, ctx, ct);
+        var doZam = Wart(rDoZam.Tabela, "pozycje_zam");
+        var koszt = Wart(rDoZam.Tabela, "koszt_zam");
         // Comparisons on decimal? are false for null, so a missing value raises no alert.
         if (doZam > 0)
             wyn.Alerty.Add(new Alert
@@ -533,10 +532,10 @@ public static class Pulpit
 
         var kh = Par(Ostatnie365(dzis), EPorownanie.Brak);
         kh.Filtr("tylko_zagrozeni").Tekst = "1";
-        var rowyKH = Raport("KH-04", kh, ctx, ct);
+        var rKH = Raport("KH-04", kh, ctx, ct);
         // Missing KPIs count as 0. The values are truncated to int.
-        int zagr = (int)(rowyKH.Kpi.FirstOrDefault(k => k.Id == "zagr")?.Wartosc ?? 0m);
-        var utr = (int)(rowyKH.Kpi.FirstOrDefault(k => k.Id == "utr")?.Wartosc ?? 0m);
+        int zagr = (int)(rKH.Kpi.FirstOrDefault(k => k.Id == "zagr")?.Wartosc ?? 0m);
+        var utr = (int)(rKH.Kpi.FirstOrDefault(k => k.Id == "utr")?.Wartosc ?? 0m);
         if (zagr + utr > 0)
         {
             var opis = zagr > 0 && utr > 0
@@ -571,15 +570,15 @@ public static class Pulpit
         var zpo = Par(Ostatnie365(dzis), EPorownanie.Brak);
         zpo.Miary = ["opoznione_n", "opoznione"];
         var zam = Raport("ZAM-01", zpo, ctx, ct);
-        var onk = Wart(zam.Tabela, "opoznione_n");
-        if (onk > 0)
+        var liczbaOpoznionych = Wart(zam.Tabela, "opoznione_n");
+        if (liczbaOpoznionych > 0)
         {
             var p = Par(Ostatnie365(dzis), EPorownanie.Brak);
             p.Filtr("tylko_niezreal").Tekst = "1";
             wyn.Alerty.Add(new Alert
             {
-                Poziom = 1, RaportId = "ZAM-01", Parametry = p, Liczba = onk, Kwota = Wart(zam.Tabela, "opoznione"),
-                Tekst = $"{Licz(onk, "zamówienie od klienta", "zamówienia od klientów", "zamówień od klientów")} po terminie realizacji na {Kw(Wart(zam.Tabela, "opoznione"))}",
+                Poziom = 1, RaportId = "ZAM-01", Parametry = p, Liczba = liczbaOpoznionych, Kwota = Wart(zam.Tabela, "opoznione"),
+                Tekst = $"{Licz(liczbaOpoznionych, "zamówienie od klienta", "zamówienia od klientów", "zamówień od klientów")} po terminie realizacji na {Kw(Wart(zam.Tabela, "opoznione"))}",
             });
         }
 
@@ -619,7 +618,7 @@ public static class Pulpit
         return bez.Count > 0;
     }
 
-    static void Ucnij(WynikRaportu r, int n)
+    static void Utnij(WynikRaportu r, int n)
     {
         if (r.Tabela == null || r.Tabela.Rows.Count <= n) return;
         var t = r.Tabela.Clone();

@@ -709,8 +709,8 @@ public static class DefinicjeDokumenty
     {
         // Only the labels depend on the direction. The data and the join come from the "zrodlo"
         // source given by the caller.
-        var doZam = zakup ? "ZD" : "ZK";
-        var doFakt = zakup ? "FZ" : "FS";
+        var symbolZam = zakup ? "ZD" : "ZK";
+        var symbolFakt = zakup ? "FZ" : "FS";
         KatalogRaportow.Znajdz(id).Rejestr(zrodlo).Filtry_(Wspolne.FiltryDokumentu(zakup ? ESlownik.TypyDokZakupu : ESlownik.TypyDokSprzedazy))
             .Filtry_(Wspolne.FiltryKontrahenta())
             .Filtry_(Wspolne.FiltryTowaru())
@@ -728,7 +728,7 @@ public static class DefinicjeDokumenty
             .Kolumna(new KolumnaRejestru("data", "Data faktury", "{data}", EFormat.Data, ESumowanie.Brak, false))
             .Kolumna(new KolumnaRejestru("kontrahent", zakup ? "Dostawca" : "Kontrahent", "k.NazwaSkrocona",
                 EFormat.Tekst, ESumowanie.Brak, true).Wymaga("k"))
-            .Kolumna(new KolumnaRejestru("zam_numer", "Zamówienie (" + doZam + ")", "z.NumerWewnetrzny_PelnaSygnatura",
+            .Kolumna(new KolumnaRejestru("zam_numer", "Zamówienie (" + symbolZam + ")", "z.NumerWewnetrzny_PelnaSygnatura",
                 EFormat.Tekst, ESumowanie.Brak, true))
             .Kolumna(new KolumnaRejestru("zam_data", "Data zamówienia", "z.DataWprowadzenia", EFormat.Data, ESumowanie.Brak, false))
             .Kolumna(new KolumnaRejestru("towar", "Asortyment", "COALESCE(t.Symbol, ah.Symbol, '') + ' · ' + COALESCE(t.Nazwa, ah.Nazwa, '')",
@@ -738,15 +738,15 @@ public static class DefinicjeDokumenty
                 .ZOpisem("Cała pozycja zamówienia, w jednostce podstawowej."))
             .Kolumna(new KolumnaRejestru("il_real", "Ilość na fakturze", "w.il_real", EFormat.Ilosc, ESumowanie.Suma, false)
                 .ZOpisem("Ilość z tej pozycji zamówienia zrealizowana tą pozycją faktury (dostawa częściowa = kilka wierszy)."))
-            .Kolumna(new KolumnaRejestru("cena_zam", "Cena " + doZam, "w.cena_zam", EFormat.Kwota, ESumowanie.Brak, false)
+            .Kolumna(new KolumnaRejestru("cena_zam", "Cena " + symbolZam, "w.cena_zam", EFormat.Kwota, ESumowanie.Brak, false)
                 .ZOpisem("Netto po rabacie za jednostkę podstawową, w walucie dokumentu."))
-            .Kolumna(new KolumnaRejestru("cena_fakt", "Cena " + doFakt, "w.cena_fakt", EFormat.Kwota, ESumowanie.Brak, false)
+            .Kolumna(new KolumnaRejestru("cena_fakt", "Cena " + symbolFakt, "w.cena_fakt", EFormat.Kwota, ESumowanie.Brak, false)
                 .ZOpisem("Netto po rabacie za jednostkę podstawową, w walucie dokumentu."))
             .Kolumna(new KolumnaRejestru("waluta", "Waluta", "CASE WHEN x.ta_sama_waluta = 1 THEN wal.Symbol ELSE 'PLN' END",
                 EFormat.Tekst, ESumowanie.Brak, true).Wymaga("wal")
                 .ZOpisem("Waluta cen w wierszu; gdy zamówienie i faktura mają różne waluty, obie ceny są przeliczone na PLN."))
             .Kolumna(new KolumnaRejestru("roznica", "Różnica ceny", "w.roznica", EFormat.Kwota, ESumowanie.Brak, false)
-                .ZOpisem("Cena " + doFakt + " − cena " + doZam + " (dodatnia = faktura droższa niż zamówienie)."))
+                .ZOpisem("Cena " + symbolFakt + " − cena " + symbolZam + " (dodatnia = faktura droższa niż zamówienie)."))
             .Kolumna(new KolumnaRejestru("roznica_proc", "Różnica %", "w.roznica_proc", EFormat.Procent, ESumowanie.Brak, false))
             .Kolumna(new KolumnaRejestru("roznica_wart", "Różnica wartości (PLN)", "w.roznica_wart",
                 EFormat.Kwota, ESumowanie.Suma, false)

@@ -57,7 +57,7 @@ public static class DefinicjeDostaw
         // reaches back 24 months before @od, because goods sold in the period may come from much
         // older deliveries. Example: period from 2024-07-01 lists receipts from 2022-07-01
         // onwards, up to @do exclusive.
-        var okBez = pz
+        var warunekOkresu = pz
             ? dok + ".DataWprowadzenia >= @od AND " + dok + ".DataWprowadzenia < @do"
             : dok + ".DataWprowadzenia >= DATEADD(month, -24, @od) AND " +
               dok + ".DataWprowadzenia < @do";
@@ -86,7 +86,7 @@ public static class DefinicjeDostaw
                Zrodla.TransakcjaDostawy(dok, fz) + " AS rov) " + x + "\n" +
                "LEFT JOIN ModelDanychContainer.TransakcjeHandlowe th ON th.Id = " + x + ".rov\n" +
                "WHERE " + dok + ".KlasaDokumentu IN ('DokumentPZ', 'DokumentPW') AND st.Uniewazniony = 0 AND st.Przejsciowy = 0 AND " +
-               okBez + "\n" +
+               warunekOkresu + "\n" +
                "  AND EXISTS (SELECT 1 FROM ModelDanychContainer.PozycjeDokumentu p JOIN ModelDanychContainer.Partie pa ON pa.Przyjecie_Id = p.Przyjecie_Id WHERE p.Dokument_Id = " + dok + ".Id)\n" +
                "  {filtry}\nORDER BY " + dok + ".DataWprowadzenia DESC, " + dok + ".Id DESC";
     }

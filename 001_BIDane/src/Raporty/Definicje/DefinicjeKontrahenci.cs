@@ -495,7 +495,7 @@ public static class DefinicjeKontrahenci
         tab.Columns.Add("etykieta", typeof(string));
         // Only rows with a last-purchase date and a customer key are scored. Rows without a
         // customer, for example receipts without a buyer, get no segment. They are left out of
-        // tab2 and out of the "Customers in window" tile.
+        // tabelaRfm and out of the "Customers in window" tile.
         var wierszeRfm = tab.Rows.Cast<DataRow>().Where(r => r["ostatni"] is DateTime && r["kontrahent_k"] is not DBNull).ToList();
         foreach (var r in wierszeRfm)
             r["r"] = (int)(ctx.Dzis.Date - ((DateTime)r["ostatni"]).Date).TotalDays;
@@ -505,7 +505,7 @@ public static class DefinicjeKontrahenci
         Kwintyle(wierszeRfm, r => Convert.ToDecimal(r["f"]), "f_s");
         Kwintyle(wierszeRfm, r => Convert.ToDecimal(r["m"], CultureInfo.InvariantCulture), "m_s");
         // The counter indexes match the indexes of SegmentyRfm.
-        int[] licz = new int[7];
+        int[] licz = new int[SegmentyRfm.Length];
         foreach (var r in wierszeRfm)
         {
             // Only R and F decide the segment. The M score is shown but has no effect on it.
@@ -520,11 +520,11 @@ public static class DefinicjeKontrahenci
         }
         // Clone copies the columns without the rows. The new table holds only the scored
         // customers, in the chosen order.
-        var tab2 = tab.Clone();
+        var tabelaRfm = tab.Clone();
         // Segment names start with a digit prefix, so ordering by the text keeps the segment order
         // 1–7. Within a segment, customers are sorted by turnover from highest to lowest.
-        foreach (var r in wierszeRfm.OrderBy(r => (string)r["segment"]).ThenByDescending(r => Convert.ToDecimal(r["m"], CultureInfo.InvariantCulture))) tab2.ImportRow(r);
-        wynik.Tabela = tab2;
+        foreach (var r in wierszeRfm.OrderBy(r => (string)r["segment"]).ThenByDescending(r => Convert.ToDecimal(r["m"], CultureInfo.InvariantCulture))) tabelaRfm.ImportRow(r);
+        wynik.Tabela = tabelaRfm;
         // The column list is built from scratch, and only the dimension columns come from the
         // engine.
         wynik.Kolumny = KolumnyRfm(wynik.Kolumny);
@@ -534,7 +534,7 @@ public static class DefinicjeKontrahenci
         // The tiles from the engine are replaced by the segment counts.
         wynik.Kpi.Clear();
         wynik.Kpi.Add(new Kpi { Id = "n", Nazwa = "Klienci w oknie", Wartosc = wierszeRfm.Count, Format = EFormat.Liczba });
-        // The tile ids s0, s1, s4 and s6 are the segment indexes from line 456.
+        // The tile ids s0, s1, s4 and s6 are the segment indexes in SegmentyRfm.
         wynik.Kpi.Add(new Kpi { Id = "s0", Nazwa = "Mistrzowie", Wartosc = licz[0], Format = EFormat.Liczba });
         wynik.Kpi.Add(new Kpi { Id = "s1", Nazwa = "Lojalni", Wartosc = licz[1], Format = EFormat.Liczba });
         wynik.Kpi.Add(new Kpi { Id = "s4", Nazwa = "Zagrożeni", Wartosc = licz[4], Format = EFormat.Liczba, WzrostDobry = false });
@@ -631,7 +631,7 @@ public static class DefinicjeKontrahenci
         var ostatnio = OstatnioKupowane(ctx, par, ct);
         var licz = new int[3];
         // Rows without a date are skipped. The customer key is compared as text, and keys that do
-        // not parse as an int, for example a missing customer, are left out at line 544.
+        // not parse as an int, for example a missing customer, are left out by the TryParse below.
         foreach (var klient in wynik.Tabela.Rows.Cast<DataRow>().Where(r => r["dzien"] is DateTime).GroupBy(r => Convert.ToString(r["kontrahent_k"], CultureInfo.InvariantCulture)!))
         {
             // The key must be a whole number, so a customer with no id is skipped.
@@ -646,7 +646,7 @@ public static class DefinicjeKontrahenci
             var first = klient.First();
             var row = t.NewRow();
             // The status text carries a digit prefix. ThenBy orders on this text, and
-            // EtykietaKlienta gets the same string. The tile at line 575 compares against "1.
+            // EtykietaKlienta gets the same string. The "pot" tile below compares against "1.
             // aktywny", so changing the text would break both.
             row["status"] = rytm.Status == 2 ? "3. utracony" : rytm.Status == 1 ? "2. zagrożony" : "1. aktywny";
             row["etykieta"] = EtykietaKlienta.DlaStatusuChurn((string)row["status"]);

@@ -124,38 +124,38 @@ public static class DefinicjeTowary
         if (par.Przestawna != EGranulacja.Brak || w.KolumnyWymiarow.Count == 0 || w.Tabela.Rows.Count == 0)
             return;
 
-        DefinicjaRaportu sD = StanyDef();
+        DefinicjaRaportu defStanow = StanyDef();
         List<string> wymiaryKlucz = [.. w.KolumnyWymiarow.Select(k => k.WymiarId)];
         // A key dimension with no column in the stock definition (period, customer) cannot be
         // regrouped by the stock query, so the whole merge is skipped and no stock columns appear
         // at all. "magazyn" is excluded as well, so a sales row grouped by warehouse never
         // receives stock from a differently filtered warehouse set.
-        if (wymiaryKlucz.Any(id => id == null || sD.Wymiary.All(x => x.Id != id) || id == "magazyn")) return;
+        if (wymiaryKlucz.Any(id => id == null || defStanow.Wymiary.All(x => x.Id != id) || id == "magazyn")) return;
 
         // Works on a clone so the sales parameters (dimensions, measures, comparison, pivot) stay
         // untouched for the caller; other filters such as "magazyn" carry over and narrow the
         // stock the same way.
-        ParametryRaportu pStHl = par.Klon();
-        pStHl.Wymiary = wymiaryKlucz;
-        pStHl.Miary = [.. MiaryStanuWSprzedazy];
+        ParametryRaportu parStanow = par.Klon();
+        parStanow.Wymiary = wymiaryKlucz;
+        parStanow.Miary = [.. MiaryStanuWSprzedazy];
         // Comparison and pivot are switched off so the stock result has exactly one row per key
         // and plain measure columns named like MiaryStanuWSprzedazy.
-        pStHl.Porownanie = EPorownanie.Brak;
-        pStHl.Przestawna = EGranulacja.Brak;
+        parStanow.Porownanie = EPorownanie.Brak;
+        parStanow.Przestawna = EGranulacja.Brak;
         // Stock is added regardless of the recycle-bin switch, so a sales row for a binned item
         // still finds its stock; the filter id must exist in FiltryStanu or the null-forgiving
         // access throws.
-        pStHl.Filtr("bez_zablokowanych")!.Tekst = "0";
-        WynikRaportu wSt = SilnikRaportow.WykonajAgregat(sD, pStHl, ctx, ct);
+        parStanow.Filtr("bez_zablokowanych")!.Tekst = "0";
+        WynikRaportu wynikStanow = SilnikRaportow.WykonajAgregat(defStanow, parStanow, ctx, ct);
         // Stock rows are keyed by their own key column names; both lists come from the same
         // dimension ids in the same order, so equal keys mean the same dimension values.
-        List<string> ksPk = [.. wSt.KolumnyWymiarow.Select(k => k.KolumnaKlucza ?? k.Nazwa)];
-        Dictionary<string, DataRow> dlaWierszy = new Dictionary<string, DataRow>(StringComparer.Ordinal);
+        List<string> kluczeStanow = [.. wynikStanow.KolumnyWymiarow.Select(k => k.KolumnaKlucza ?? k.Nazwa)];
+        Dictionary<string, DataRow> stanyPoKluczu = new Dictionary<string, DataRow>(StringComparer.Ordinal);
         // Later rows with the same key overwrite earlier ones; with identical grouping there is
         // one row per key.
-        foreach (DataRow r in wSt.Tabela.Rows) dlaWierszy[Wspolne.KluczWiersza(r, ksPk)] = r;
+        foreach (DataRow r in wynikStanow.Tabela.Rows) stanyPoKluczu[Wspolne.KluczWiersza(r, kluczeStanow)] = r;
 
-        List<string> ksSp = [.. w.KolumnyWymiarow.Select(k => k.KolumnaKlucza ?? k.Nazwa)];
+        List<string> kluczeSprzedazy = [.. w.KolumnyWymiarow.Select(k => k.KolumnaKlucza ?? k.Nazwa)];
         // Columns are added to every sales row before matching; rows with no stock counterpart
         // keep DBNull in all three, as the summary states.
         foreach (string m in MiaryStanuWSprzedazy) w.Tabela.Columns.Add(m, typeof(decimal));
@@ -163,7 +163,7 @@ public static class DefinicjeTowary
         {
             // A sales row whose key is absent from stock (for example an item with no stock
             // record) is left with empty stock columns rather than zero.
-            if (!dlaWierszy.TryGetValue(Wspolne.KluczWiersza(r, ksSp), out DataRow? s)) continue;
+            if (!stanyPoKluczu.TryGetValue(Wspolne.KluczWiersza(r, kluczeSprzedazy), out DataRow? s)) continue;
             foreach (string m in MiaryStanuWSprzedazy) r[m] = s[m];
         }
 

@@ -214,8 +214,8 @@ GROUP BY DATEADD(month, DATEDIFF(month, 0, d.DataWprowadzenia), 0) ORDER BY 1");
 
 	private static (decimal saldo, decimal poTerminie) Naleznosci(Karta karta, System.Data.DataRow dane)
 	{
-		const int PragSredniegoOpoznieniaDni = 7;
-		const int PragChronicznegoOpoznieniaDni = 30;
+		const int ProgSredniegoOpoznieniaDni = 7;
+		const int ProgChronicznegoOpoznieniaDni = 30;
 		// Only Typ 1 schedule lines count toward saldo, and Typ 2 lines count as overpayments.
 		// Amounts in a currency with KartotekaWalut set use rate 1. Other amounts use the document
 		// rate, then the rate-table rate, then 1.
@@ -272,7 +272,7 @@ CROSS APPLY (SELECT CASE WHEN rw.KartotekaWalut_Id IS NOT NULL THEN 1.0
 		decimal? sr = sp["sr"] is DBNull ? null : Convert.ToDecimal(sp["sr"]);
 		// The grades use the weighted average delay: 0 or less is A, up to 7 days is B, up to 30
 		// days is C, and above that is D. A null average means no payments in 24 months.
-		var ocena = sr is null ? "brak spłat w 24 mies." : sr <= 0 ? "A — płaci w terminie" : sr <= PragSredniegoOpoznieniaDni ? "B — drobne opóźnienia" : sr <= PragChronicznegoOpoznieniaDni ? "C — spóźnia się" : "D — chronicznie po terminie";
+		var ocena = sr is null ? "brak spłat w 24 mies." : sr <= 0 ? "A — płaci w terminie" : sr <= ProgSredniegoOpoznieniaDni ? "B — drobne opóźnienia" : sr <= ProgChronicznegoOpoznieniaDni ? "C — spóźnia się" : "D — chronicznie po terminie";
 		karta.Dodaj("3. Należności i płatności", "Terminowość (24 mies.)", $"{sp["n"]} spłat, {Tx(sp["po"], "0")} po terminie; średnie opóźnienie {(sr is null ? "-" : sr.Value.ToString("0", System.Globalization.CultureInfo.CurrentCulture) + " dni")}{(sp["mx"] is DBNull ? "" : $", maks. {sp["mx"]} dni")} → {ocena}", sr);
 		var limit = dane["LimitKredytuKupieckiego"] is DBNull ? (decimal?)null : Convert.ToDecimal(dane["LimitKredytuKupieckiego"], System.Globalization.CultureInfo.InvariantCulture);
 		// Usage is computed only for a positive limit. Example: saldo 15000 against limit 10000

@@ -53,16 +53,16 @@ public static class PrognozaSprzedazy
     {
         // The definition is built on the first call and reused afterwards.
         if (_historiaDef != null) return _historiaDef;
-        var wl = KatalogRaportow.Znajdz("SPR-13");
+        var def = KatalogRaportow.Znajdz("SPR-13");
         return _historiaDef = new DefinicjaRaportu(
             "SPR-13#", EModul.Dokumenty, "", "Prognoza (historia miesięczna)", "", false)
             .Agregat(Zrodla.Sprzedaz)
             .Miara(new Miara("netto", "Sprzedaż netto", "SUM(w.netto)", EFormat.Kwota, ESumowanie.Suma))
             .Miara(new Miara("ilosc", "Ilość", "SUM(w.ilosc)", EFormat.Ilosc, ESumowanie.Suma))
             .Miara(new Miara("dokumenty", "Dokumenty", "COUNT(DISTINCT d.Id)", EFormat.Liczba, ESumowanie.Brak))
-            .Wymiary_(wl.Wymiary)
+            .Wymiary_(def.Wymiary)
             .Wymiary_(Wspolne.Czas())
-            .Filtry_(wl.Filtry);
+            .Filtry_(def.Filtry);
     }
 
     /// <summary>Index = miesiąc kalendarzowy 1..12.</summary>
@@ -491,8 +491,8 @@ public static class PrognozaSprzedazy
     {
         var wym = u.Wymiar!;
         w.Kolumny.Add(new KolumnaWyniku { Nazwa = wym.Id + "_k", Naglowek = wym.Nazwa + " (id)", Format = EFormat.Tekst, Wymiar = true, Ukryta = true, WymiarId = wym.Id });
-        var sl = new KolumnaWyniku { Nazwa = wym.Id, Naglowek = wym.Nazwa, Format = EFormat.Tekst, Wymiar = true, Sumowanie = ESumowanie.Brak, WymiarId = wym.Id, KolumnaKlucza = wym.Id + "_k" };
-        w.Kolumny.Add(sl);
+        var etykieta = new KolumnaWyniku { Nazwa = wym.Id, Naglowek = wym.Nazwa, Format = EFormat.Tekst, Wymiar = true, Sumowanie = ESumowanie.Brak, WymiarId = wym.Id, KolumnaKlucza = wym.Id + "_k" };
+        w.Kolumny.Add(etykieta);
         w.Kolumny.Add(new KolumnaWyniku { Nazwa = "sprzedaz12", Naglowek = "Sprzedaż netto 12 mies.", Format = EFormat.Kwota, Sumowanie = ESumowanie.Suma });
         w.Kolumny.Add(new KolumnaWyniku { Nazwa = "ilosc12", Naglowek = "Ilość 12 mies.", Format = EFormat.Ilosc, Sumowanie = ESumowanie.Suma });
         w.Kolumny.Add(new KolumnaWyniku { Nazwa = "prognoza_1", Naglowek = "Prognoza netto: " + u.OstatniPelny.AddMonths(1).ToString("MM.yyyy", CultureInfo.InvariantCulture), Format = EFormat.Kwota, Sumowanie = ESumowanie.Suma });
@@ -507,7 +507,7 @@ public static class PrognozaSprzedazy
             w.Kolumny.Add(new KolumnaWyniku { Nazwa = "w_drodze", Naglowek = "W drodze (ZD)", Format = EFormat.Ilosc, Sumowanie = ESumowanie.Suma });
             w.Kolumny.Add(new KolumnaWyniku { Nazwa = "do_zamowienia", Naglowek = "Do zamówienia", Format = EFormat.Ilosc, Sumowanie = ESumowanie.Suma, Opis = "Prognoza ilości − dostępne − w drodze (0 = zapas wystarczy na horyzont)." });
         }
-        w.KolumnyWymiarow.Add(sl);
+        w.KolumnyWymiarow.Add(etykieta);
     }
 
     /// <summary>Stan dostępny i w drodze per towar — ta sama definicja co TOW-06.</summary>
