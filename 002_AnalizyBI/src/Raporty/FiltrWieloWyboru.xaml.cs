@@ -185,13 +185,13 @@ public partial class FiltrWieloWyboru : UserControl
     {
         public string Klucz { get; set; }
         public string Nazwa { get; set; }
-        private bool _z;
+        private bool _zaznaczona;
         public bool Zaznaczona
         {
-            get => _z;
+            get => _zaznaczona;
             // Raises the notification only on a real change, so bulk updates don't notify
             // unchanged items.
-            set { if (_z != value) { _z = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Zaznaczona))); } }
+            set { if (_zaznaczona != value) { _zaznaczona = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Zaznaczona))); } }
         }
         public event PropertyChangedEventHandler? PropertyChanged;
     }

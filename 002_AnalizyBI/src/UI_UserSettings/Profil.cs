@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml.Serialization;
 using AnalizyBI.Serwis;
+using BI.Dane;
 using BI.Dane.Raporty;
 
 namespace AnalizyBI.UI_UserSettings
@@ -52,8 +53,8 @@ namespace AnalizyBI.UI_UserSettings
             Licencja_NIP = "demo";
             Licencja_Klucz = "demo";
 
-            Raporty_LimitCzasuSek = 120;
-            Raporty_LimitRejestru = 5000;
+            Raporty_LimitCzasuSek = BazaSubiekta.DomyslnyLimitSek;
+            Raporty_LimitRejestru = SilnikRaportow.DomyslnyLimitRejestru;
             Raporty_Presety = new List<PresetRaportu>();
             Pulpit_Kafle = new List<string>();
             Pulpit_KafleUkryte = new List<string>();
@@ -80,12 +81,12 @@ namespace AnalizyBI.UI_UserSettings
 
             // Wartość niedodatnia albo spoza listy dozwolonych limitów → domyślna.
             if (Raporty_LimitCzasuSek <= 0)
-                Raporty_LimitCzasuSek = 120;
+                Raporty_LimitCzasuSek = BazaSubiekta.DomyslnyLimitSek;
 
             // Register limit must be one of SilnikRaportow.LimityRejestru; anything else falls
             // back to 5000.
             if (Array.IndexOf(SilnikRaportow.LimityRejestru, Raporty_LimitRejestru) < 0)
-                Raporty_LimitRejestru = 5000;
+                Raporty_LimitRejestru = SilnikRaportow.DomyslnyLimitRejestru;
 
             if (Raporty_Presety == null)
                 Raporty_Presety = new List<PresetRaportu>();
